@@ -1,0 +1,13 @@
+namespace DeviceManager.WPF.Entities.User
+{
+    using System;
+    using System.Runtime.Serialization;
+
+    [DataContract]
+    [Serializable]
+    public enum UserStatus
+    {
+        [EnumMember]
+        Active
+    }
+}
