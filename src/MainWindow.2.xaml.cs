@@ -19,25 +19,19 @@ using WpfAnimatedGif;
 
 using DeviceManager.WPF.ViewModel;
 using TuningLibrary.BL;
-using TuningLibrary.BL.DataAccess;
 using TuningLibrary.BL.Entities.Device;
 using TuningLibrary.BL.Methods;
 using TuningLibrary.BL.Factories.Tuning;
 using TuningLibrary.BL.Factories.ConnectionFactory;
 using DeviceManager.WPF.Entities.User;
-using FragmentExtensions;
 using TuningLibrary.BL.Entities.Command;
 using TuningLibrary.BL.Entities.Product;
-using System.Linq;
 using TuningLibrary.BL.Enum.Shared;
 
 
 using System.Drawing.Printing;
 using System.Drawing.Imaging;
-using System.Windows.Media.Animation;
 using Microsoft.VisualBasic.Devices;
-using System.Windows.Threading;
-using TuningLibrary.BL.Entities.GenericResult;
 
 namespace DeviceManager.WPF
 {

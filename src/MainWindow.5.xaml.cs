@@ -7,13 +7,10 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using Newtonsoft.Json;
 using System.Threading;
-using DeviceManager.WPF.Threads;
 using Microsoft.Win32;
-using DeviceManager.WPF.TextBoxes;
 using DeviceManager.WPF.Controls;
 using System.Windows.Threading;
 using System.Timers;
-using TuningLibrary.BL.Entities.Map;
 using System.IO.Ports;
 using System.Media;
 using DeviceManager.WPF.Entities.ProductSettings;
@@ -21,7 +18,6 @@ using System.Collections.Concurrent;
 using System.Windows.Media.Effects;
 using System.Windows.Input.StylusPlugIns;
 using System.Windows.Controls.Primitives;
-using DeviceManager.WPF.Entities.Splash;
 using TuningLibrary.BL.Entities.Command;
 
 namespace DeviceManager.WPF

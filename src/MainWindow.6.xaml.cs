@@ -11,7 +11,6 @@ using TuningLibrary.BL.Methods;
 using TuningLibrary.BL.Factories.ConnectionFactory;
 using TuningLibrary.BL.Factories.Tuning;
 using System.ComponentModel;
-using DeviceManager.WPF.Entities.RealTime;
 using DeviceManager.WPF.Methods;
 using DeviceManager.WPF.ViewModel;
 using TuningLibrary.BL.Entities.Command;
@@ -35,7 +34,7 @@ namespace DeviceManager.WPF
         /// blocks the caller until it finishes, so product details, configuration and the setup
         /// table load in this order. Errors are only logged, and the user sees no message.
         /// </summary>
-        public void ContinueDeviceManagerOpenV4(TuningLibrary.BL.Entities.Product.ProductV4 newProductInfo, bool showOnlyDeviceInfo) {
+        public void ContinueDeviceManagerOpenV4(TuningLibrary.BL.Entities.Product.ProductV4 newProductInfo, bool showOnlyDeviceInfo = false) {
             try {
                 // Only one product generation is held at a time. Later code branches on which of
                 // the two is non-null.
@@ -166,7 +165,7 @@ namespace DeviceManager.WPF
         /// The V3 form of the V4 flow. Serials have three parts, and ProgramNumber takes the place
         /// of SoftwareVersion in deciding whether to recheck the map.
         /// </summary>
-        public void ContinueDeviceManagerOpenV3(TuningLibrary.BL.Entities.Product.ProductV3 newProductInfo, bool showOnlyDeviceInfo) {
+        public void ContinueDeviceManagerOpenV3(TuningLibrary.BL.Entities.Product.ProductV3 newProductInfo, bool showOnlyDeviceInfo = false) {
             try {
                 this.ProductInfoV4 = null;
                 this.ProductInfoV3 = newProductInfo;

@@ -9,8 +9,6 @@ namespace DeviceManager.WPF {
     using System.Windows.Media;
     using System.Windows.Threading;
     using TuningLibrary.BL.Factories;
-    using TuningLibrary.BL.Factories.Hardware;
-    using TuningLibrary.BL.Factories.Internet;
     using TuningLibrary.BL.Factories.Tuning;
     using TuningLibrary.BL.Entities.HardwareReleaseType;
     using System.Windows.Input;
@@ -23,7 +21,6 @@ namespace DeviceManager.WPF {
     using TuningLibrary.BL.Entities.Product;
     using Newtonsoft.Json;
     using System.Runtime.Serialization.Json;
-    using Infragistics.Controls.Interactions;
 
 
     /// <summary>

@@ -2,7 +2,6 @@ namespace DeviceManager.WPF
 {
 	using System;
 	using System.Configuration;
-	using System.Deployment.Application;
 	using System.Drawing.Imaging;
 	using System.IO.Ports;
 	using System.Net.Cache;
@@ -13,37 +12,13 @@ namespace DeviceManager.WPF
 	using System.Windows.Input;
 	using System.Windows.Threading;
 	using DeviceManager.WPF.Controls;
-	using Infragistics.Windows.DataPresenter;
-	using Infragistics.Windows.DockManager;
-	using Infragistics.Windows.DockManager.Events;
-	using Infragistics.Windows.Editors.Events;
-	using Infragistics.Windows.Grids;
-	using Infragistics.Windows.Helpers;
-	using Infragistics.Windows.Menus;
-	using Ionic.Zlib;
 	using Microsoft.VisualBasic;
 	using Newtonsoft.Json;
 	using Newtonsoft.Json.Linq;
 	using TuningLibrary.BL;
-	using TuningLibrary.BL.Entities.Auth;
-	using TuningLibrary.BL.Entities.Brand;
-	using TuningLibrary.BL.Entities.ConfigurationSection;
-	using TuningLibrary.BL.Entities.Customer;
 	using TuningLibrary.BL.Entities.Device;
-	using TuningLibrary.BL.Entities.DeviceType;
-	using TuningLibrary.BL.Entities.DeviceTypeDetail;
 	using TuningLibrary.BL.Entities.HardwareReleaseType;
-	using TuningLibrary.BL.Entities.MapSetting;
-	using TuningLibrary.BL.Entities.MapType;
-	using TuningLibrary.BL.Entities.MapView;
 	using TuningLibrary.BL.Entities.Product;
-	using TuningLibrary.BL.Entities.SampleEntry;
-	using TuningLibrary.BL.Entities.ServerResponse;
-	using TuningLibrary.BL.Entities.SpecialKeyNames;
-	using TuningLibrary.BL.Entities.TabSelection;
-	using TuningLibrary.BL.Entities.TableDefinition;
-	using TuningLibrary.BL.Entities.TableGroup;
-	using TuningLibrary.BL.Entities.User;
 	using TuningLibrary.BL.Utility;
 	
 	/// <summary>
