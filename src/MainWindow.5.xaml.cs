@@ -735,9 +735,9 @@ namespace DeviceManager.WPF
                             //Connected with map selected so poll continuously
                             else if (LoadCompleted)
                             {
-                                // Realtime table 14 is read by default and table 19 for hardware
-                                // release ID 40, whichever generation is connected.
-                                int rtTable = 14;
+                                // Fifteen real-time bytes, one per readout, are read by default and
+                                // 19 for hardware release ID 40, whichever generation is connected.
+                                int rtTable = 15;
                                 if ((ProductInfoV3 != null && ProductInfoV3.CalculatedHardwareReleaseID == 40) || (ProductInfoV4 != null && ProductInfoV4.CalculatedHardwareReleaseID == 40))
                                     rtTable = 19;
 
@@ -755,22 +755,7 @@ namespace DeviceManager.WPF
                                     if (PollCounter <= 0) //Check if device is alive
                                     {
                                         //Device not found
-                                        this.Dispatcher.Invoke(new Action(delegate
-                                        {
-
-                                            // This runs on the UI thread because it resets
-                                            // controls. The connection is then cleared so the next
-                                            // pass goes back to scanning.
-                                            DeviceConnectionLive = false;
-                                            ResetRealtimeValues();
-                                            ClearControlsToDefaults();
-                                            SetConnectionImage("disconnected");
-                                            connectionStatusLabel.Content = "Connection lost!";
-                                        }));
-                                        if (connectionFactory != null)
-                                            connectionFactory.Disconnect();
-
-                                        connectionFactory = null;
+                                        this.Dispatcher.Invoke(new Action(LostConnection));
                                     }
                                     else
                                     {

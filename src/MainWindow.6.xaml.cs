@@ -22,6 +22,7 @@ using System.Linq;
 using static DeviceManager.WPF.Entities.SetupTable.SetupTable;
 using DeviceManager.WPF.Entities.SetupTable;
 using System.IO;
+using TuningLibrary.BL.Entities.HardwareReleaseType;
 
 using Microsoft.Win32;
 
@@ -117,7 +118,7 @@ namespace DeviceManager.WPF
                                 if (newConnectedSerialNumber == oldConnectedSerialNumber) {
                                     if (newProductInfo.SoftwareVersion != this.ProductInfoV4.SoftwareVersion) {
                                         this.Dispatcher.Invoke(new Action(() => {
-                                            LoadConnectedDeviceDetailsWithMapRecheck(deviceSetupData);
+                                            PingServerForProductDetails();
                                         }));
                                     } else {
                                         this.Dispatcher.Invoke(new Action(() => {
@@ -126,7 +127,7 @@ namespace DeviceManager.WPF
                                     }
                                 } else {
                                     this.Dispatcher.Invoke(new Action(() => {
-                                        DeviceMismatch();
+                                        PingServerForProductDetails();
                                     }));
                                 }
                             } else {
@@ -143,7 +144,7 @@ namespace DeviceManager.WPF
                                 }));
                             } else {
                                 this.Dispatcher.Invoke(new Action(() => {
-                                    ConnectDevice();
+                                    ReconnectDevice();
                                 }));
                             }
                         }
@@ -193,7 +194,7 @@ namespace DeviceManager.WPF
                     // below keep it from being read.
                     if (deviceSetupData == null) {
                         this.Dispatcher.Invoke(new Action(() => {
-                            ConnectDevice();
+                            ReconnectDevice();
                         }));
                     }
 
@@ -228,16 +229,16 @@ namespace DeviceManager.WPF
                                 if (newConnectedSerialNumber == oldConnectedSerialNumber) {
                                     if (newProductInfo.ProgramNumber != this.ProductInfoV3.ProgramNumber) {
                                         this.Dispatcher.Invoke(new Action(() => {
-                                            LoadConnectedDeviceDetailsWithMapRecheckV3(deviceSetupData);
+                                            PingServerForProductDetails();
                                         }));
                                     } else {
                                         this.Dispatcher.Invoke(new Action(() => {
-                                            LoadConnectedDeviceDetailsV3(deviceSetupData);
+                                            LoadConnectedDeviceDetails(deviceSetupData);
                                         }));
                                     }
                                 } else {
                                     this.Dispatcher.Invoke(new Action(() => {
-                                        DeviceMismatch();
+                                        PingServerForProductDetails();
                                     }));
                                 }
                             } else {
@@ -252,7 +253,7 @@ namespace DeviceManager.WPF
                                 }));
                             } else {
                                 this.Dispatcher.Invoke(new Action(() => {
-                                    ConnectDevice();
+                                    ReconnectDevice();
                                 }));
                             }
                         }
@@ -268,6 +269,53 @@ namespace DeviceManager.WPF
             } catch (Exception ex) {
                 TuningFactory.LogError("An error occured processing the device details. Error: " + ex.ToString());
             }
+        }
+
+        public void RetrieveConfiguration(TuningLibrary.BL.Entities.Product.ProductV4 productInfo, List<HardwareReleaseType> hardwareReleaseTypes) {
+            ShowDeviceConfiguration(productInfo.FirmwareProgramNo, productInfo.CalculatedHardwareReleaseID, hardwareReleaseTypes);
+        }
+
+        public void RetrieveConfigurationV3(TuningLibrary.BL.Entities.Product.ProductV3 productInfo, List<HardwareReleaseType> hardwareReleaseTypes) {
+            ShowDeviceConfiguration(productInfo.ProgramNumber, productInfo.CalculatedHardwareReleaseID, hardwareReleaseTypes);
+        }
+
+        /// <summary>
+        /// Shows the tester tab only for firmware programs 248 and 251, as PingServerForProductDetails
+        /// decides, and names the hardware release (its ID when the list has none) and the link in
+        /// the connection status.
+        /// </summary>
+        private void ShowDeviceConfiguration(int programNumber, int hardwareReleaseID, List<HardwareReleaseType> hardwareReleaseTypes) {
+            try {
+                testerTabPage.Visibility = (programNumber == 248 || programNumber == 251) ? Visibility.Visible : Visibility.Collapsed;
+
+                HardwareReleaseType hardwareRelease = hardwareReleaseTypes.Find(h => h.ID == hardwareReleaseID);
+                connectionStatusLabel.Content = "Device connected: " + (hardwareRelease != null ? hardwareRelease.Description : hardwareReleaseID.ToString())
+                    + " on " + (connectionFactory.IsSerial ? connectionFactory.SerialPort.PortName : "192.168.4.1");
+            } catch (Exception ex) {
+                TuningFactory.LogError("An error occured showing the device configuration. Error: " + ex.ToString());
+            }
+        }
+
+        public void NoDeviceConnected() {
+            statusLabel.Content = "No device connected";
+            SetConnectionImage("disconnected");
+        }
+
+        /// <summary>
+        /// Runs on the UI thread because it resets controls. The connection is no longer live and
+        /// is cleared, so the connection thread's next pass goes back to scanning.
+        /// </summary>
+        public void LostConnection() {
+            DeviceConnectionLive = false;
+            ResetRealtimeValues();
+            ClearControlsToDefaults();
+            SetConnectionImage("disconnected");
+            connectionStatusLabel.Content = "Connection lost!";
+
+            if (connectionFactory != null) {
+                connectionFactory.Disconnect();
+            }
+            connectionFactory = null;
         }
 
         /// <summary>
@@ -469,7 +517,7 @@ namespace DeviceManager.WPF
             }
         }
 
-        public void FlashWrite(TuningLibrary.BL.Enum.Shared.CommandType cmdType) {
+        public void FlashWrite(TuningLibrary.BL.Enum.Shared.CommandType cmdType, byte[] commandData = null) {
             try {
                 this.Dispatcher.Invoke(new Action(() => {
                     loadingPleaseWaitPanelText.Text = "Saving...";
@@ -477,7 +525,8 @@ namespace DeviceManager.WPF
 
                 this.PauseDeviceConnectionThread = true;
                 Thread.Sleep(200);
-                byte[] setupDataBytes = DeviceMethods.CreateSetupTableByteArray(SetupTableData, false);
+                // The setup table is written unless other command data is given.
+                byte[] setupDataBytes = commandData ?? DeviceMethods.CreateSetupTableByteArray(SetupTableData, false);
 
                 var command = new Command(cmdType, setupDataBytes);
                 byte[] writeResult = connectionFactory.WriteToSerial(command, ApplicationDataViewModel.BluetoothDevice, ApplicationDataViewModel.BluetoothDeviceDelay);

@@ -620,7 +620,7 @@ namespace DeviceManager.WPF
         {
             try
             {
-                if (data.Length == 14)
+                if (data.Length == 15)
                 {
                     // The RPM byte is in hundreds, so 35 becomes 3500.
                     ApplicationDataViewModel.RPM = Convert.ToInt32(data[0]) * 100;

@@ -1,6 +1,7 @@
 namespace DeviceManager.WPF
 {
 	using System;
+	using System.Linq;
 	using System.Configuration;
 	using System.Drawing.Imaging;
 	using System.IO.Ports;
@@ -19,6 +20,7 @@ namespace DeviceManager.WPF
 	using TuningLibrary.BL.Entities.Device;
 	using TuningLibrary.BL.Entities.HardwareReleaseType;
 	using TuningLibrary.BL.Entities.Product;
+	using TuningLibrary.BL.Methods;
 	using TuningLibrary.BL.Utility;
 	
 	/// <summary>
@@ -595,6 +597,51 @@ namespace DeviceManager.WPF
 			           		}
 			           	}
 			           }).Start();
+		}
+
+		// The portal DeviceID of the connected device's record, 0 without one.
+		private int ConnectedDeviceId
+		{
+			get { return ConnectedDeviceDetails != null ? ConnectedDeviceDetails.DeviceID : 0; }
+		}
+
+		/// <summary>
+		/// Fills the current map settings with the program number of the open map file when
+		/// readMapFile is set and a map is open, else of the product on screen; the current portal
+		/// device with the connected device's record; and the device instance with that record's
+		/// DeviceID and the connected serial number.
+		/// </summary>
+		public void ReadCurrentFiles(bool readMapFile)
+		{
+			byte[] mapProductData = readMapFile && mapPathDetail != "" ? GlobalMethods.ReadProductDataFromFile(mapPathDetail) : null;
+			ProductV4 mapProductV4 = SharedDeviceMethods.ReadProductInfoDataFromByteArrayV4(mapProductData);
+			ProductV3 mapProductV3 = SharedDeviceMethods.ReadProductInfoDataFromByteArrayV3(mapProductData);
+
+			if (mapProductV4 != null)
+				_swSetting.ProgramNo = mapProductV4.FirmwareProgramNo;
+			else if (mapProductV3 != null)
+				_swSetting.ProgramNo = mapProductV3.ProgramNumber;
+			else if (ProductInfoV4 != null)
+				_swSetting.ProgramNo = ProductInfoV4.FirmwareProgramNo;
+			else if (ProductInfoV3 != null)
+				_swSetting.ProgramNo = ProductInfoV3.ProgramNumber;
+
+			_device = ConnectedDeviceDetails ?? new Device();
+			_deviceInstance.DevManDeviceId = ConnectedDeviceId;
+			if (ProductInfoV4 != null)
+				_deviceInstance.SerialNumber = string.Join(" ", new[] { ProductInfoV4.DeviceSerialNumber3, ProductInfoV4.DeviceSerialNumber2, ProductInfoV4.DeviceSerialNumber1, ProductInfoV4.DeviceSerialNumber0 }.Select(b => b.ToString().PadLeft(3, '0')));
+			else if (ProductInfoV3 != null)
+				_deviceInstance.SerialNumber = string.Join(" ", new[] { ProductInfoV3.SerialNumber1, ProductInfoV3.SerialNumber2, ProductInfoV3.SerialNumber3 }.Select(b => b.ToString().PadLeft(2, '0')));
+		}
+
+		/// <summary>
+		/// Makes the portal device with this ID the current one: the device instance is linked to
+		/// it and the current record takes its ID.
+		/// </summary>
+		public void UpdateCurrentDevice(int id)
+		{
+			_deviceInstance.DevManDeviceId = id;
+			_device.ID = id;
 		}
 	}
 }

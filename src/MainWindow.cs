@@ -266,7 +266,8 @@ namespace DeviceManager.WPF
                 //Clear all screens
                 ClearControlsToDefaults();
 
-                //Thread for blacklisting
+                //Thread for blacklisting, starting from the cached list
+                GeneratedBlacklistedDevicesList();
                 BlacklistingThread = new Thread(BlackListingDoWork);
                 // All four worker threads are background threads, so they never keep the process
                 // alive once the window has closed.

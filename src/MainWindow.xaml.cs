@@ -27,6 +27,7 @@ using UpDown = TuningLibrary.BL.SharedControls.UploadDownload.UploadDownload;
 using DeviceManager.WPF.Controls.Login;
 using DeviceManager.WPF.Entities.User;
 using TuningLibrary.BL.SharedControls.FirmwareSelection;
+using DeviceManager.WPF.Entities.ProductSettings;
 
 namespace DeviceManager.WPF
 {
@@ -58,6 +59,12 @@ namespace DeviceManager.WPF
         private string LastOpenedFirmware;
         private Thread InternetThread;
         FirmwareSelection firmContol;
+        #region Current map and device (PingServerForProductDetails)
+        private bool useDeviceConfiguration = false;
+        private Device _device;
+        private TuningLibrary.BL.Devices.Device _deviceInstance = new TuningLibrary.BL.Devices.Device();
+        private ProductSettings _swSetting = new ProductSettings();
+        #endregion
         #region Barcode variables
         Image barcodeImg;
         PrintDocument printDocument;
@@ -215,6 +222,64 @@ namespace DeviceManager.WPF
                 }
             }
         }
+        private void menuSerialise_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                if (!DeviceConnectionLive || ProductInfoV4 == null)
+                {
+                    System.Windows.MessageBox.Show("No device is connected to the software. Please connect a device and try again.", "No Device Detected", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
+                    return;
+                }
+
+                // The field guards against a second window; CloseSerialiseWindowCallback clears it.
+                if (serialiseWindow == null)
+                {
+                    serialiseWindow = new Serialise(SerialiseDevice, CloseSerialiseWindowCallback, ProductInfoV4);
+                    serialiseWindow.Owner = this;
+                    serialiseWindow.ShowDialog();
+                }
+            }
+            catch (Exception ex)
+            {
+                TuningFactory.LogError("An error occured opening the serialise window. Error: " + ex.ToString());
+            }
+        }
+
+        public void CloseSerialiseWindowCallback()
+        {
+            serialiseWindow = null;
+        }
+
+        /// <summary>
+        /// Writes the batch number to the device with FlashWrite on a worker, as DownloadConfirm
+        /// starts it. The hidden serialise window is closed once the confirmation that called back
+        /// here has closed itself.
+        /// </summary>
+        public void SerialiseDevice(int batchNumber)
+        {
+            try
+            {
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    if (serialiseWindow != null)
+                    {
+                        serialiseWindow.Close();
+                    }
+                }));
+                loadingPleaseWaitPanel.Visibility = Visibility.Visible;
+
+                BackgroundWorker bw = new BackgroundWorker { WorkerReportsProgress = true };
+                bw.DoWork += (obj, e) => FlashWrite(CommandType.DeviceSerialisation, BitConverter.GetBytes(batchNumber));
+                bw.RunWorkerCompleted += WorkerCompleted;
+                bw.RunWorkerAsync();
+            }
+            catch (Exception ex)
+            {
+                TuningFactory.LogError("An error occured starting the device serialisation. Error: " + ex.ToString());
+            }
+        }
+
         public void GeneratedBlacklistedDevicesList()
         {
             try

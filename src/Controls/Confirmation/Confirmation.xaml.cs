@@ -22,6 +22,7 @@ namespace DeviceManager.WPF.Controls.Confirmation
             //Process Variables
             this.ConfrimationCallback = confrimationCallback;
             this.InitializeComponent();
+            this.Title = title;
             this.confimationMessageTextBox.Text = confimationMessage;
         }
 
