@@ -198,7 +198,7 @@ namespace TuningLibrary.BL.Factories.ConnectionFactory
             try
             {
                 IAsyncResult result = socket.BeginConnect(host, port, null, null);
-                if (result.AsyncWaitHandle.WaitOne(2000) && socket.Connected)
+                if (result.AsyncWaitHandle.WaitOne(2000))
                 {
                     socket.EndConnect(result);
                     return socket;
