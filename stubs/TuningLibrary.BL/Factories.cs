@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Ports;
+using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
 using TuningLibrary.BL.Entities.Command;
@@ -40,20 +41,19 @@ namespace TuningLibrary.BL.Factories.Tuning
             }
         }
 
-        // The releases that the program names in its barcode and firmware-file switches.
+        // The releases (ID and code) that the program names in its barcode and firmware-file
+        // switches.
+        private static readonly Dictionary<int, string> HardwareReleaseCodes = new Dictionary<int, string>
+        {
+            { 2, "TN" }, { 3, "VE" }, { 4, "MM" }, { 5, "PU" }, { 6, "MT" }, { 7, "ER" }, { 8, "PX" }, { 9, "SA" },
+            { 10, "PB" }, { 11, "OR" }, { 12, "OB" }, { 13, "OT" }, { 14, "NE" }, { 15, "VD" }, { 16, "CA" }, { 17, "MD" },
+            { 18, "PM" }, { 19, "ER" }, { 20, "ER" }, { 21, "NT" }, { 22, "NB" }, { 24, "VG" }, { 25, "OG" }, { 26, "MG" },
+            { 30, "SM" }, { 40, "BC" }
+        };
+
         public static List<HardwareReleaseType> ListHardwareReleaseTypes(short customerCode)
         {
-            string[] codes = { "", "", "TN", "VE", "MM", "PU", "MT", "ER", "PX", "SA", "PB", "OR", "OB", "OT", "NE", "VD", "CA", "MD", "PM", "ER", "ER", "NT", "NB", "", "VG", "OG", "MG", "", "", "", "SM" };
-            List<HardwareReleaseType> releases = new List<HardwareReleaseType>();
-            for (int id = 0; id < codes.Length; id++)
-            {
-                if (codes[id] != "")
-                {
-                    releases.Add(new HardwareReleaseType { ID = id, Description = codes[id] });
-                }
-            }
-            releases.Add(new HardwareReleaseType { ID = 40, Description = "BC" });
-            return releases;
+            return HardwareReleaseCodes.Select(r => new HardwareReleaseType { ID = r.Key, Description = r.Value }).ToList();
         }
 
         public static List<HardwareClassType> ListHardwareClassTypes(string language)
