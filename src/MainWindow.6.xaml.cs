@@ -39,6 +39,7 @@ namespace DeviceManager.WPF
             try {
                 // Only one product generation is held at a time. Later code branches on which of
                 // the two is non-null.
+                var oldProductInfo = this.ProductInfoV4 ?? newProductInfo;
                 this.ProductInfoV3 = null;
                 this.ProductInfoV4 = newProductInfo;
 
@@ -102,10 +103,10 @@ namespace DeviceManager.WPF
                             if (deviceControllerPanel.IsVisible && this.ProductInfoV4 != null) {
                                 // Serial parts are joined as decimal text from part 3 down to part
                                 // 0. For example 12, 0, 34, 5 gives "120345".
-                                string oldConnectedSerialNumber = this.ProductInfoV4.DeviceSerialNumber3.ToString() +
-                                    this.ProductInfoV4.DeviceSerialNumber2.ToString() +
-                                    this.ProductInfoV4.DeviceSerialNumber1.ToString() +
-                                    this.ProductInfoV4.DeviceSerialNumber0.ToString();
+                                string oldConnectedSerialNumber = oldProductInfo.DeviceSerialNumber3.ToString() +
+                                    oldProductInfo.DeviceSerialNumber2.ToString() +
+                                    oldProductInfo.DeviceSerialNumber1.ToString() +
+                                    oldProductInfo.DeviceSerialNumber0.ToString();
 
                                 string newConnectedSerialNumber = newProductInfo.DeviceSerialNumber3.ToString() +
                                     newProductInfo.DeviceSerialNumber2.ToString() +
@@ -116,7 +117,7 @@ namespace DeviceManager.WPF
                                 // recheck. Same serial and same version loads plainly. A different
                                 // serial reports a mismatch.
                                 if (newConnectedSerialNumber == oldConnectedSerialNumber) {
-                                    if (newProductInfo.SoftwareVersion != this.ProductInfoV4.SoftwareVersion) {
+                                    if (newProductInfo.SoftwareVersion != oldProductInfo.SoftwareVersion) {
                                         this.Dispatcher.Invoke(new Action(() => {
                                             PingServerForProductDetails();
                                         }));
@@ -168,6 +169,7 @@ namespace DeviceManager.WPF
         /// </summary>
         public void ContinueDeviceManagerOpenV3(TuningLibrary.BL.Entities.Product.ProductV3 newProductInfo, bool showOnlyDeviceInfo = false) {
             try {
+                var oldProductInfo = this.ProductInfoV3 ?? newProductInfo;
                 this.ProductInfoV4 = null;
                 this.ProductInfoV3 = newProductInfo;
 
@@ -218,16 +220,16 @@ namespace DeviceManager.WPF
                             if (deviceControllerPanel.IsVisible && this.ProductInfoV3 != null) {
                                 // Serial parts are joined from 1 to 3. For example 7, 40, 2 gives
                                 // "7402".
-                                string oldConnectedSerialNumber = this.ProductInfoV3.SerialNumber1.ToString() +
-                                    this.ProductInfoV3.SerialNumber2.ToString() +
-                                    this.ProductInfoV3.SerialNumber3.ToString();
+                                string oldConnectedSerialNumber = oldProductInfo.SerialNumber1.ToString() +
+                                    oldProductInfo.SerialNumber2.ToString() +
+                                    oldProductInfo.SerialNumber3.ToString();
 
                                 string newConnectedSerialNumber = newProductInfo.SerialNumber1.ToString() +
                                     newProductInfo.SerialNumber2.ToString() +
                                     newProductInfo.SerialNumber3.ToString();
 
                                 if (newConnectedSerialNumber == oldConnectedSerialNumber) {
-                                    if (newProductInfo.ProgramNumber != this.ProductInfoV3.ProgramNumber) {
+                                    if (newProductInfo.ProgramNumber != oldProductInfo.ProgramNumber) {
                                         this.Dispatcher.Invoke(new Action(() => {
                                             PingServerForProductDetails();
                                         }));
