@@ -86,6 +86,7 @@ namespace DeviceManager.WPF
 
                                 //Get list of ports
                                 List<string> portNames = SerialPort.GetPortNames().ToList();
+                                portNames.Add("192.168.4.1");
 
                                 List<string> ports = new List<string>();
 
@@ -110,7 +111,7 @@ namespace DeviceManager.WPF
                                     // While the lock is set, only the saved port is tried. If that
                                     // port is absent from the system list, the pass tries nothing
                                     // and waits 200 ms. Unlocked, with COM1, COM3 and COM5 present
-                                    // and COM3 saved, the order is COM3, COM1, COM5.
+                                    // and COM3 saved, the order is COM3, COM1, COM5, 192.168.4.1.
                                     if (!(Convert.ToBoolean(TuningLibrary.BL.Methods.ConfigurationMethods.RetrieveSettings("LockCOMPort", TypeCode.Boolean))))
                                     {
                                         foreach (string port in portNames)
@@ -123,7 +124,7 @@ namespace DeviceManager.WPF
                                 else
                                 {
                                     // With no saved port, every port is tried in the order
-                                    // GetPortNames returns them.
+                                    // GetPortNames returns them, then the Wi-Fi address.
                                     ports = portNames;
                                 }
 
@@ -333,7 +334,7 @@ namespace DeviceManager.WPF
                                                     // worker. The continue skips the Disconnect at the
                                                     // end of the port loop, so the probed link is left
                                                     // with BlacklistConnectedDeviceV4.
-                                                    MessageBox.Show(Application.Current.MainWindow, "The current device is locked and will not be accessable. Please contact your dealer for more information.", "Device Locked", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                                                    this.Dispatcher.Invoke(new Action(() => MessageBox.Show(Application.Current.MainWindow, "The current device is locked and will not be accessable. Please contact your dealer for more information.", "Device Locked", MessageBoxButton.OK, MessageBoxImage.Exclamation)));
                                                     BreakOutOfConnectionLoop = true;
                                                     continue;
                                                 }
@@ -380,7 +381,7 @@ namespace DeviceManager.WPF
                                                 if (productInfoV4.HardwareClassID > 1 && TuningLibrary.BL.Methods.SharedDeviceMethods.IsDeviceBlacklisted(deviceSerial, productInfoV4.CalculatedHardwareReleaseID, BlacklistedDevices))
                                                 {
                                                     BlacklistConnectedDeviceV4(productInfoV4, newConnectionFactory);
-                                                    MessageBox.Show(Application.Current.MainWindow, "The current device is locked and will not be accessable. Please contact your dealer for more information.", "Device Locked", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                                                    this.Dispatcher.Invoke(new Action(() => MessageBox.Show(Application.Current.MainWindow, "The current device is locked and will not be accessable. Please contact your dealer for more information.", "Device Locked", MessageBoxButton.OK, MessageBoxImage.Exclamation)));
                                                     BreakOutOfConnectionLoop = true;
                                                     continue;
                                                 }
@@ -481,7 +482,7 @@ namespace DeviceManager.WPF
                                         //Checking compatible firmware
                                         if (ConnectedDeviceVersion < Convert.ToDouble(3))
                                         {
-                                            MessageBox.Show(Application.Current.MainWindow, "The software V" + ReleaseVersion + " is not compatible with the firmware V" + ConnectedDeviceVersion.ToString("N1") + ". Please open the correct software version. The version can be downloaded from our website.", "Software/Device versions incompatible", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                                            this.Dispatcher.Invoke(new Action(() => MessageBox.Show(Application.Current.MainWindow, "The software V" + ReleaseVersion + " is not compatible with the firmware V" + ConnectedDeviceVersion.ToString("N1") + ". Please open the correct software version. The version can be downloaded from our website.", "Software/Device versions incompatible", MessageBoxButton.OK, MessageBoxImage.Exclamation)));
                                             BreakOutOfConnectionLoop = true;
                                             SetConnectionImage("disconnected");
                                             continue;
@@ -588,7 +589,7 @@ namespace DeviceManager.WPF
                                                 if (productInfoV3.HardwareClassID > 1 && TuningLibrary.BL.Methods.SharedDeviceMethods.IsDeviceBlacklisted(deviceSerial, productInfoV3.CalculatedHardwareReleaseID, BlacklistedDevices))
                                                 {
                                                     BlacklistConnectedDeviceV3(productInfoV3, newConnectionFactory);
-                                                    MessageBox.Show(Application.Current.MainWindow, "The current device is locked and will not be accessable. Please contact your dealer for more information.", "Device Locked", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                                                    this.Dispatcher.Invoke(new Action(() => MessageBox.Show(Application.Current.MainWindow, "The current device is locked and will not be accessable. Please contact your dealer for more information.", "Device Locked", MessageBoxButton.OK, MessageBoxImage.Exclamation)));
                                                     BreakOutOfConnectionLoop = true;
                                                     continue;
                                                 }
@@ -634,7 +635,7 @@ namespace DeviceManager.WPF
                                                 if (productInfoV3.HardwareClassID > 1 && TuningLibrary.BL.Methods.SharedDeviceMethods.IsDeviceBlacklisted(deviceSerial, productInfoV3.CalculatedHardwareReleaseID, BlacklistedDevices))
                                                 {
                                                     BlacklistConnectedDeviceV3(productInfoV3, newConnectionFactory);
-                                                    MessageBox.Show(Application.Current.MainWindow, "The current device is locked and will not be accessable. Please contact your dealer for more information.", "Device Locked", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                                                    this.Dispatcher.Invoke(new Action(() => MessageBox.Show(Application.Current.MainWindow, "The current device is locked and will not be accessable. Please contact your dealer for more information.", "Device Locked", MessageBoxButton.OK, MessageBoxImage.Exclamation)));
                                                     BreakOutOfConnectionLoop = true;
                                                     continue;
                                                 }
