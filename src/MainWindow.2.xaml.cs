@@ -110,8 +110,8 @@ namespace DeviceManager.WPF
                     if(returnBytes == null || returnBytes.Length == 0 || returnBytes[0] != 0xF8)
                     {
                         PauseDeviceConnectionThread = false;
-                        MessageBox.Show(Application.Current.MainWindow, "Device did not return 248. Process stopped!",
-                            "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        this.Dispatcher.Invoke(new Action(() => MessageBox.Show(Application.Current.MainWindow, "Device did not return 248. Process stopped!",
+                            "Error", MessageBoxButton.OK, MessageBoxImage.Error)));
                         return;
                     }
                     // The connection loop is told to exit and the port is disconnected, so that
@@ -273,8 +273,8 @@ namespace DeviceManager.WPF
                         StartConnectionAgain();
 
 
-                        MessageBox.Show(Application.Current.MainWindow, "The com port is open. Please close all other programs that could lock the port and try again!",
-                                        "Locked COM Port", MessageBoxButton.OK, MessageBoxImage.Error);
+                        this.Dispatcher.Invoke(new Action(() => MessageBox.Show(Application.Current.MainWindow, "The com port is open. Please close all other programs that could lock the port and try again!",
+                                        "Locked COM Port", MessageBoxButton.OK, MessageBoxImage.Error)));
 
 
                     }
@@ -291,8 +291,8 @@ namespace DeviceManager.WPF
                     StartConnectionAgain();
 
 
-                    MessageBox.Show(Application.Current.MainWindow, "The efm8load.exe file is missing. Please contact support or try again!",
-                                    "Missing file", MessageBoxButton.OK, MessageBoxImage.Error);
+                    this.Dispatcher.Invoke(new Action(() => MessageBox.Show(Application.Current.MainWindow, "The efm8load.exe file is missing. Please contact support or try again!",
+                                    "Missing file", MessageBoxButton.OK, MessageBoxImage.Error)));
 
 
                 }
