@@ -216,7 +216,7 @@ namespace DeviceManager.WPF
 
                                 LoadConnectedDeviceDetails(deviceSetupData);
                             }));
-                        } else if (data.Length == 14 && data[9] == 250) {
+                        } else if (data.Length == requiredBytes && data[9] == 250) {
                             if (deviceControllerPanel.IsVisible && this.ProductInfoV3 != null) {
                                 // Serial parts are joined from 1 to 3. For example 7, 40, 2 gives
                                 // "7402".
