@@ -10,7 +10,6 @@ namespace DeviceManager.WPF.Controls.Confirmation
     {
         //Variables
         private Action ConfrimationCallback;//This gets called when the confirm button has been clicked
-        private bool confirmationTriggered = false;
 
         /// <summary>
         /// Constructor used for Confirmation window construction.
@@ -26,19 +25,10 @@ namespace DeviceManager.WPF.Controls.Confirmation
             this.confimationMessageTextBox.Text = confimationMessage;
         }
 
-        private void Window_Closed(object sender, EventArgs e)
-        {
-            if (!this.confirmationTriggered)
-            {
-                this.Close();
-            }
-        }
-
         private void confirmButton_Click(object sender, RoutedEventArgs e)
         {
             if (this.confirmCheckBox.IsChecked.Value)
             {
-                this.confirmationTriggered = true;
                 ConfrimationCallback.Invoke(); 
                 this.Close();
             }

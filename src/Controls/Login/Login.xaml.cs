@@ -56,7 +56,7 @@ namespace DeviceManager.WPF.Controls.Login
                 if(httpResponse.StatusCode == HttpStatusCode.OK)
                 {
                     var resHeaders = httpResponse.Headers;
-                    var encoding = Encoding.Default;
+                    var encoding = Encoding.UTF8;
                     
                     using (var resStream = new StreamReader(httpResponse.GetResponseStream(), encoding))
                     {
@@ -77,6 +77,7 @@ namespace DeviceManager.WPF.Controls.Login
                 }
                 else
                 {
+                    httpResponse.Close();
                     this.SetSessionLoginUserDetails.Invoke(null);
                     MessageBox.Show((string)this.FindResource("loginInternetConnectionMessage"), (string)this.FindResource("internetConnectionTitle"), MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
@@ -85,6 +86,7 @@ namespace DeviceManager.WPF.Controls.Login
             }
             catch(Exception ex)
             {
+                (ex as WebException)?.Response?.Close();
                 this.loggingInInfoPanel.Visibility = Visibility.Collapsed;
                 MessageBox.Show((string)this.FindResource("invalidLoginMessage"), (string)this.FindResource("invalidLoginTitle"), MessageBoxButton.OK, MessageBoxImage.Warning);
                 TuningFactory.LogError("An error occured during the login procedure. Error: " + ex.ToString());

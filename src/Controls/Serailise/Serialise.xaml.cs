@@ -32,7 +32,7 @@ namespace DeviceManager.WPF.Controls.Serailise
         {
             try
             {
-                if (this.batchNumberTextBox.Text.Trim() == "" || Convert.ToInt32(this.batchNumberTextBox.Text) == 0)
+                if (!int.TryParse(this.batchNumberTextBox.Text, out int batchNumber) || batchNumber == 0)
                     MessageBox.Show("The batch number entered is not valid!", "Invalid Serial Number", MessageBoxButton.OK, MessageBoxImage.Warning);
                 else
                 {
