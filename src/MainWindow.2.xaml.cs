@@ -149,8 +149,18 @@ namespace DeviceManager.WPF
 
                     }));
                     //Confirm serial is closed
+                    // Opening the port is the test: another program holding it makes Open fail.
                     SerialPort checkInUsePort = new SerialPort(comPort);
-                    if (!checkInUsePort.IsOpen) // close it so nothing else is using it
+                    bool portInUse = false;
+                    try
+                    {
+                        checkInUsePort.Open();
+                    }
+                    catch (UnauthorizedAccessException)
+                    {
+                        portInUse = true;
+                    }
+                    if (!portInUse) // close it so nothing else is using it
                     {
                         // The pauses after Close and Dispose give the serial driver time to
                         // release the port before the loader tries to open it.
@@ -192,8 +202,9 @@ namespace DeviceManager.WPF
 
                                 MessageBox.Show(Application.Current.MainWindow, "Firmware was not successfully downloaded to the device. Success code was not received! Please turn device off and reconnect again before attemting another firmware download!" + Environment.NewLine + Environment.NewLine + messageStr,
                                 "Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                                // This returns from the dispatched delegate only. On this path
-                                // StartConnectionAgain below is not reached.
+                                // This returns from the dispatched delegate only, so the
+                                // connection is restarted here as well.
+                                StartConnectionAgain();
                                 return;
 
                             }
@@ -336,16 +347,16 @@ namespace DeviceManager.WPF
         }
 
         /// <summary>
-        /// A new background connection thread is always created and started. When no thread is
-        /// recorded, the loop is first signalled to stop and lowered from pause, then given 200 ms
-        /// before the new thread begins.
+        /// A new background connection thread is always created and started. When a recorded
+        /// thread is still running, its loop is first signalled to stop and lowered from pause,
+        /// then given 200 ms before the new thread begins.
         /// </summary>
         public void StartConnectionAgain()
         {
             try
             {
                 //Start Connection Thread Again
-                if (ConnectionThread == null)
+                if (ConnectionThread != null && ConnectionThread.IsAlive)
                 {
                     BreakOutOfConnectionLoop = true;
                     PauseDeviceConnectionThread = false;
@@ -392,6 +403,7 @@ namespace DeviceManager.WPF
 
                 }
             }));
+            process.Dispose();
         }
         /// <summary>
         /// The loader is written out from the first manifest resource whose name contains
@@ -512,9 +524,12 @@ namespace DeviceManager.WPF
             process.Start();
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
-            // The wait is capped at 10 seconds. If the loader runs longer, the method returns
-            // anyway, and success depends only on the output seen so far.
-            process.WaitForExit(10000);
+            // The wait is capped at 10 seconds. A loader still running then is stopped so that it
+            // releases the port, and success depends only on the output seen so far.
+            if (!process.WaitForExit(10000))
+            {
+                process.Kill();
+            }
             return strBalance;
         }
 

@@ -281,7 +281,7 @@ namespace DeviceManager.WPF {
 						List<string> downloadList = SharedDeviceMethods.ListDirectoryFolders(rootDirURL + ApplicationBranding.TunerName + @"/");
 
 						//find the last file to download as it may contain debug and other info files.
-						downloadList = downloadList.FindAll(x => x.Contains(".zip"));
+						downloadList = downloadList?.FindAll(x => x.Contains(".zip"));
 
 						if (downloadList != null && downloadList.Count > 0) {
 
@@ -289,7 +289,7 @@ namespace DeviceManager.WPF {
 
 							if (downloadMatch != null && downloadMatch.Trim() != "") {
 
-								compareMatch = downloadMatch.Replace(".zip", "").Replace(ApplicationBranding.TunerName + " Device Manager V", "").Replace(ReleaseVersion, "").Replace(".", "");
+								compareMatch = downloadMatch.Replace(".zip", "").Replace(ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion, "").Replace(".", "");
 
 
 

@@ -75,10 +75,10 @@ namespace DeviceManager.WPF
 
                 if (!Convert.ToBoolean(ConfigurationMethods.RetrieveSettings("MemoryWarningAccepted", TypeCode.Boolean)))
                 {
-                    // AvailablePhysicalMemory is in bytes, and two divisions by 1024 give
+                    // TotalPhysicalMemory is in bytes, and two divisions by 1024 give
                     // megabytes. 2147483648 bytes becomes 2048, and since the test is <=, that
                     // still shows the warning.
-                    if (new ComputerInfo().AvailablePhysicalMemory / 1024 / 1024 <= 2048)
+                    if (new ComputerInfo().TotalPhysicalMemory / 1024 / 1024 <= 2048)
                     {
                         MessageBox.Show(Application.Current.MainWindow, "Please note that your computer has less than 2048MB of memory. Please note that some features might not work properly.", "Low Memory", MessageBoxButton.OK, MessageBoxImage.Warning);
                         // The flag is saved only when the warning was shown. A machine above the

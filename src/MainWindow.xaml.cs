@@ -192,9 +192,11 @@ namespace DeviceManager.WPF
 
                     //Create the barcode image
                     Methods.BarcodeImage bitmap = new Methods.BarcodeImage();
+                    barcodeImg?.Dispose();
                     barcodeImg = bitmap.CreateImage(genBmp.Encode(bcText), 1, true, bcText);
 
                     //Do printing
+                    printDocument?.Dispose();
                     printDocument = new PrintDocument();
                     printDocument.PrintPage += new PrintPageEventHandler(printDocument_PrintPage);
                     System.Windows.Forms.PrintDialog pDialog = new System.Windows.Forms.PrintDialog();
@@ -214,12 +216,10 @@ namespace DeviceManager.WPF
 
         private void printDocument_PrintPage(object sender, System.Drawing.Printing.PrintPageEventArgs e)
         {
-            using (var g = e.Graphics)
+            var g = e.Graphics;
+            using (System.Drawing.Font font = new System.Drawing.Font("Arial", 12))
             {
-                using (System.Drawing.Font font = new System.Drawing.Font("Arial", 12))
-                {
-                    g.DrawImage(barcodeImg, 0, 10);
-                }
+                g.DrawImage(barcodeImg, 0, 10);
             }
         }
         private void menuSerialise_Click(object sender, RoutedEventArgs e)
@@ -479,6 +479,17 @@ namespace DeviceManager.WPF
         {
             try
             {
+                if (ec.Error != null || ec.Cancelled)
+                {
+                    TuningFactory.LogError("The firmware could not be downloaded. Error: " + ec.Error);
+                    Dispatcher.Invoke(new Action(() =>
+                    {
+                        loadingPleaseWaitPanel.Visibility = Visibility.Collapsed;
+                        System.Windows.MessageBox.Show(Application.Current.MainWindow, "The firmware could not be downloaded. Please check your internet connection and try again!", "Download Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    }));
+                    return;
+                }
+
                 Dispatcher.Invoke(new Action(() =>
                 {
                     statusLabel.Content = "Uploading firmware...";
@@ -548,6 +559,7 @@ namespace DeviceManager.WPF
             catch (Exception ex)
             {
                 TuningFactory.LogError("An error occured performing the firmware download to the device. Error: " + ex.ToString());
+                Dispatcher.Invoke(new Action(() => System.Windows.MessageBox.Show(Application.Current.MainWindow, "An error occured performing the firmware download to the device. Please try again!", "Error", MessageBoxButton.OK, MessageBoxImage.Error)));
             }
 
         }
