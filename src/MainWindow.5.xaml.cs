@@ -485,6 +485,7 @@ namespace DeviceManager.WPF
                                             this.Dispatcher.Invoke(new Action(() => MessageBox.Show(Application.Current.MainWindow, "The software V" + ReleaseVersion + " is not compatible with the firmware V" + ConnectedDeviceVersion.ToString("N1") + ". Please open the correct software version. The version can be downloaded from our website.", "Software/Device versions incompatible", MessageBoxButton.OK, MessageBoxImage.Exclamation)));
                                             BreakOutOfConnectionLoop = true;
                                             SetConnectionImage("disconnected");
+                                            newConnectionFactory.Disconnect();
                                             continue;
                                         }
 
@@ -792,7 +793,7 @@ namespace DeviceManager.WPF
                                         // Commands are sent and live values processed only while
                                         // the tester tab is visible. Otherwise the read only
                                         // proves the device is alive and its data is discarded.
-                                        if (testerTabPage.Visibility == System.Windows.Visibility.Visible)
+                                        if (this.Dispatcher.Invoke(() => testerTabPage.Visibility) == System.Windows.Visibility.Visible)
                                         {
                                             PollCounter = Convert.ToInt32(TuningLibrary.BL.Methods.ConfigurationMethods.RetrieveSettings("MaxPollErrorCount", TypeCode.Int32));
 

@@ -100,7 +100,7 @@ namespace DeviceManager.WPF
                             LoadConnectedDeviceDetails(deviceSetupData);
                         }));
                     } else if (data.Length == requiredBytes && data[9] == 250) {
-                            if (deviceControllerPanel.IsVisible && this.ProductInfoV4 != null) {
+                            if (this.Dispatcher.Invoke(() => deviceControllerPanel.IsVisible) && this.ProductInfoV4 != null) {
                                 // Serial parts are joined as decimal text from part 3 down to part
                                 // 0. For example 12, 0, 34, 5 gives "120345".
                                 string oldConnectedSerialNumber = oldProductInfo.DeviceSerialNumber3.ToString() +
@@ -217,7 +217,7 @@ namespace DeviceManager.WPF
                                 LoadConnectedDeviceDetails(deviceSetupData);
                             }));
                         } else if (data.Length == requiredBytes && data[9] == 250) {
-                            if (deviceControllerPanel.IsVisible && this.ProductInfoV3 != null) {
+                            if (this.Dispatcher.Invoke(() => deviceControllerPanel.IsVisible) && this.ProductInfoV3 != null) {
                                 // Serial parts are joined from 1 to 3. For example 7, 40, 2 gives
                                 // "7402".
                                 string oldConnectedSerialNumber = oldProductInfo.SerialNumber1.ToString() +
@@ -416,7 +416,7 @@ namespace DeviceManager.WPF
                 } else {
                     // An empty or null setup table leaves the current display unchanged.
                     MessageBox.Show(Application.Current.MainWindow, "An error occured loading the new data to the PC. Please reconnect the device and try again.",
-                        "Error", MessageBoxButton.YesNoCancel, MessageBoxImage.Hand);
+                        "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                 }
             } catch (Exception ex) {
                 TuningFactory.LogError("An error occured uploading the map to the pc. Error: " + ex.ToString());
@@ -449,11 +449,13 @@ namespace DeviceManager.WPF
                     if (deviceProductInfo.ProductReleaseID != fileProductInfo.ProductReleaseID) {
                         MessageBox.Show(Application.Current.MainWindow, "The product release does not match. Data will not be downloaded to device!",
                         "Product Release", MessageBoxButton.OK, MessageBoxImage.Hand);
+                        PauseDeviceConnectionThread = false;
                         return;
                     } else {
                         if (deviceProductInfo.FirmwareProgramNo != fileProductInfo.FirmwareProgramNo) {
                             if (MessageBox.Show(Application.Current.MainWindow, "The program number differs. Please ensure all settings is correct when you save after the upload is complete. Are you sure you want to continue?",
                             "Confirm", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.No) {
+                                PauseDeviceConnectionThread = false;
                                 return;
                             }
                         }
@@ -467,11 +469,13 @@ namespace DeviceManager.WPF
                     if (deviceProductInfo.ProductReleaseID != fileProductInfo.ProductReleaseID) {
                         MessageBox.Show(Application.Current.MainWindow, "The product release does not match. Data will not be downloaded to device!",
                         "Product Release", MessageBoxButton.OK, MessageBoxImage.Hand);
+                        PauseDeviceConnectionThread = false;
                         return;
                     } else {
                         if (deviceProductInfo.ProgramNumber != fileProductInfo.ProgramNumber) {
                             if (MessageBox.Show(Application.Current.MainWindow, "The program number differs. Please ensure all settings is correct when you save after the upload is complete. Are you sure you want to continue?",
                             "Confirm", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.No) {
+                                PauseDeviceConnectionThread = false;
                                 return;
                             }
                         }
@@ -493,6 +497,7 @@ namespace DeviceManager.WPF
                 if (lockValues != "000") {
                     if (MessageBox.Show(Application.Current.MainWindow, "The device is still locked. If you continue all maps will be overwritten with the uploading map. Are you sure you want to continue?",
                         "Confirm", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.No) {
+                        PauseDeviceConnectionThread = false;
                         return;
                     }
 
@@ -767,8 +772,9 @@ namespace DeviceManager.WPF
         }
 
         /// <summary>
-        /// Pauses the connection thread while the user picks a file. Cancelling clears the pause. A
-        /// valid file clears it in OpenFile. LoadCompleted stays false until the end.
+        /// Pauses the connection thread while the user picks a file. Cancelling or an invalid file
+        /// clears the pause. A valid file clears it in OpenFile. LoadCompleted stays false until the
+        /// end.
         /// </summary>
         public void OpenUnitFile() {
             this.LoadCompleted = false;
@@ -799,6 +805,7 @@ namespace DeviceManager.WPF
                     } else {
                         MessageBox.Show(Application.Current.MainWindow, "Invalid file selected file. Please try again.",
                             "Invalid File", MessageBoxButton.OK, MessageBoxImage.Hand);
+                        PauseDeviceConnectionThread = false;
                     }
                 } else {
                     PauseDeviceConnectionThread = false;

@@ -772,13 +772,13 @@ namespace DeviceManager.WPF
                     {
                         successfulLoad = false;
 
-                        if (deviceControllerPanel.IsVisible)
+                        if (this.Dispatcher.Invoke(() => deviceControllerPanel.IsVisible))
                         {
                             if (i >= 3)
                             {
                                 BreakOutOfConnectionLoop = true;
                                 Thread.Sleep(250);
-                                MessageBox.Show(Application.Current.MainWindow, "The limit table data string was not read correctly. Please reconnect the device", "Limit Table Error", MessageBoxButton.OK, MessageBoxImage.Stop);
+                                this.Dispatcher.Invoke(new Action(() => MessageBox.Show(Application.Current.MainWindow, "The limit table data string was not read correctly. Please reconnect the device", "Limit Table Error", MessageBoxButton.OK, MessageBoxImage.Stop)));
                                 return;
                             }
 

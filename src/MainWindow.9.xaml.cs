@@ -488,15 +488,19 @@ namespace DeviceManager.WPF
 			           						Dispatcher.Invoke(
 			           							(Action)(() =>
 			           							         {
-			           							         	// The retry question is asked once, and answering
-			           							         	// Yes does not re-read the table. Loading then
-			           							         	// continues with a null table, and the method
-			           							         	// returns before the prompt.
-			           							         	MessageBoxResult messageResult = MessageBox.Show(Application.Current.MainWindow, "The setup table data string was not read correctly. Do you want to retry?", "Setup Table Error", MessageBoxButton.YesNo, MessageBoxImage.Question);
-			           							         	if (messageResult == MessageBoxResult.No)
+			           							         	// The retry question is asked again after each
+			           							         	// failed re-read, until a read succeeds or the
+			           							         	// answer is No.
+			           							         	while (deviceSetupData == null)
 			           							         	{
-			           							         		BreakOutOfConnectionLoop = true;
-			           							         		return;
+			           							         		MessageBoxResult messageResult = MessageBox.Show(Application.Current.MainWindow, "The setup table data string was not read correctly. Do you want to retry?", "Setup Table Error", MessageBoxButton.YesNo, MessageBoxImage.Question);
+			           							         		if (messageResult == MessageBoxResult.No)
+			           							         		{
+			           							         			BreakOutOfConnectionLoop = true;
+			           							         			return;
+			           							         		}
+			           							         		Thread.Sleep(250);
+			           							         		deviceSetupData = connectionFactory.ReadSetupDataTable();
 			           							         	}
 			           							         }));
 			           						if (BreakOutOfConnectionLoop)
