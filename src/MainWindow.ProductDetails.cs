@@ -251,7 +251,7 @@ namespace DeviceManager.WPF
 			           				}
 			           				
 			           				// ========================================================================================
-			           				// ST-527: Automatically change map to the same number on a new device
+			           				// Automatically change map to the same number on a new device
 			           				// ========================================================================================
 			           				if (_device == null || _device.ID != _deviceInstance.DevManDeviceId)
 			           				{
@@ -293,7 +293,7 @@ namespace DeviceManager.WPF
 			           				}
 			           				
 			           				// ========================================================================================
-			           				// ST-527: Load the appropriate configuration for this device
+			           				// Load the appropriate configuration for this device
 			           				// ========================================================================================
 			           				
 			           				if ((int)_swSetting.ProgramNo == (int)newProductInfo.FirmwareProgramNo && useDeviceConfiguration == false)
@@ -534,7 +534,7 @@ namespace DeviceManager.WPF
 			           				}
 			           				
 			           				// ========================================================================================
-			           				// ST-527: Load the appropriate configuration for this device
+			           				// Load the appropriate configuration for this device
 			           				// ========================================================================================
 			           				
 			           				if ((int) _swSetting.ProgramNo == (int) newProductInfo.ProgramNumber && useDeviceConfiguration == false)
