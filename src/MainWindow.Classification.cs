@@ -340,18 +340,7 @@ namespace DeviceManager.WPF
 						}
 						else
 						{
-							classifyUrl = string.Concat(new string[]
-							{
-								this.PortalWCFUrl,
-								"/classifyDeviceV4?deviceID=",
-								this.ConnectedDeviceDetails.DeviceID.ToString(),
-								"&deviceSerialNo=",
-								deviceSerialNumber,
-								"&isUpgrade=",
-								(!isRecovery).ToString(),
-								"&logUserID=",
-								logUserID.ToString()
-							});
+							classifyUrl = this.PortalWCFUrl + "/classifyDeviceV4?deviceID=" + this.ConnectedDeviceDetails.DeviceID.ToString() + "&deviceSerialNo=" + deviceSerialNumber + "&isUpgrade=" + (!isRecovery).ToString() + "&logUserID=" + logUserID.ToString();
 						}
 						HttpWebRequest httpWebRequest = WebRequest.Create(classifyUrl) as HttpWebRequest;
 						HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();

@@ -142,7 +142,7 @@ namespace DeviceManager.WPF
                                     TuningLibrary.BL.Factories.ConnectionFactory.ConnectionFactory newConnectionFactory = null;
                                     // Any listed name without "COM" goes to the TCP branch. The
                                     // name itself is not used for the address.
-                                    if (comportName.ToString().ToUpper().Contains("COM"))
+                                    if (comportName.ToUpper().Contains("COM"))
                                     {
                                         newConnectionFactory = new TuningLibrary.BL.Factories.ConnectionFactory.ConnectionFactory(comportName);
                                         if (newConnectionFactory.SerialPort == null || newConnectionFactory.SerialPort.IsOpen == false)
@@ -245,7 +245,7 @@ namespace DeviceManager.WPF
                                         // A device reporting 4.0 or higher is handed to the other
                                         // application and the process exits with code 1 on the UI
                                         // thread. Nothing after this runs for that device.
-                                        if (ConnectedDeviceVersion >= Convert.ToDouble(4))
+                                        if (ConnectedDeviceVersion >= 4)
                                         {
                                             this.Dispatcher.Invoke(new Action(delegate
                                             {
@@ -467,7 +467,7 @@ namespace DeviceManager.WPF
                                     if (productInfoV3 != null)
                                     {
                                         double ConnectedDeviceVersion = Convert.ToDouble(productInfoV3.SoftwareVersion.ToString() + "." + productInfoV3.ProtocolVersion.ToString());
-                                        if (ConnectedDeviceVersion >= Convert.ToDouble(4))
+                                        if (ConnectedDeviceVersion >= 4)
                                         {
                                             this.Dispatcher.Invoke(new Action(() =>
                                             {
@@ -480,7 +480,7 @@ namespace DeviceManager.WPF
                                         }
 
                                         //Checking compatible firmware
-                                        if (ConnectedDeviceVersion < Convert.ToDouble(3))
+                                        if (ConnectedDeviceVersion < 3)
                                         {
                                             this.Dispatcher.Invoke(new Action(() => MessageBox.Show(Application.Current.MainWindow, "The software V" + ReleaseVersion + " is not compatible with the firmware V" + ConnectedDeviceVersion.ToString("N1") + ". Please open the correct software version. The version can be downloaded from our website.", "Software/Device versions incompatible", MessageBoxButton.OK, MessageBoxImage.Exclamation)));
                                             BreakOutOfConnectionLoop = true;

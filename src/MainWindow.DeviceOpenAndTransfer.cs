@@ -137,9 +137,7 @@ namespace DeviceManager.WPF
                                 }));
                             }
                         } else {
-                            // The object cast forces a plain reference null check, skipping any ==
-                            // overload on the product type.
-                            if ((object)this.ProductInfoV4 != null) {
+                            if (this.ProductInfoV4 != null) {
                                 this.Dispatcher.Invoke(new Action(() => {
                                     LostConnection();
                                 }));
@@ -249,7 +247,7 @@ namespace DeviceManager.WPF
                                 }));
                             }
                         } else {
-                            if ((object)this.ProductInfoV3 != null) {
+                            if (this.ProductInfoV3 != null) {
                                 this.Dispatcher.Invoke(new Action(() => {
                                     LostConnection();
                                 }));
@@ -353,8 +351,8 @@ namespace DeviceManager.WPF
                         }
 
                         this.ConfirmUpDownDialog = new TuningLibrary.BL.SharedControls.UploadDownload.UploadDownload(
-                            new Action<bool, bool>(UploadConfirm), new Action(DownloadConfirm), new Action(CloseApplicationConnectionDialog), (Action)null, (Action)null, new Action(ReconnectDeviceAfterMapLoad), read250, ApplicationDataViewModel.Language, mapChanged, allowClone);
-                        this.ConfirmUpDownDialog.Owner = (Window)this;
+                            UploadConfirm, DownloadConfirm, CloseApplicationConnectionDialog, null, null, ReconnectDeviceAfterMapLoad, read250, ApplicationDataViewModel.Language, mapChanged, allowClone);
+                        this.ConfirmUpDownDialog.Owner = this;
                         this.ConfirmUpDownDialog.ShowDialog();
                     }));
                 }
@@ -440,7 +438,7 @@ namespace DeviceManager.WPF
                     statusLabel.Content = "Saving...";
                 }));
 
-                if ((object)ProductInfoV4 != null) {
+                if (ProductInfoV4 != null) {
                     // V4 reads product info with false and V3 with true. The same flag is used
                     // when FlashWrite reads it again.
                     var deviceProductInfo = SharedDeviceMethods.ReadProductInfoDataFromByteArrayV4(SharedDeviceMethods.ReadProductInfoData(connectionFactory, false));
@@ -462,7 +460,7 @@ namespace DeviceManager.WPF
                     }
 
                     this.ProcessProductDetailsV4(this.ProductInfoV4, "");
-                } else if ((object)ProductInfoV3 != null) {
+                } else if (ProductInfoV3 != null) {
                     var deviceProductInfo = SharedDeviceMethods.ReadProductInfoDataFromByteArrayV3(SharedDeviceMethods.ReadProductInfoData(connectionFactory, true));
                     var fileProductInfo = this.ProductInfoV3;
 
@@ -570,10 +568,10 @@ namespace DeviceManager.WPF
                             // The product info is read again from the device, so the window shows
                             // what the device now holds, not the copy taken before the write.
                             this.Dispatcher.Invoke(new Action(() => {
-                                if ((object)ProductInfoV4 != null) {
+                                if (ProductInfoV4 != null) {
                                     ProductInfoV4 = SharedDeviceMethods.ReadProductInfoDataFromByteArrayV4(SharedDeviceMethods.ReadProductInfoData(connectionFactory, false));
                                     ProcessProductDetailsV4(ProductInfoV4, "");
-                                } else if ((object)ProductInfoV3 != null) {
+                                } else if (ProductInfoV3 != null) {
                                     ProductInfoV3 = SharedDeviceMethods.ReadProductInfoDataFromByteArrayV3(SharedDeviceMethods.ReadProductInfoData(connectionFactory, true));
                                     ProcessProductDetailsV3(ProductInfoV3, "");
                                 }
@@ -640,7 +638,7 @@ namespace DeviceManager.WPF
             try {
                 if (isMapOpenedOffline) {
                     BreakOutOfConnectionLoop = true;
-                    if ((object)connectionFactory != null) {
+                    if (connectionFactory != null) {
                         connectionFactory.Disconnect();
                         this.DeviceConnectionLive = false;
                     }
@@ -653,14 +651,14 @@ namespace DeviceManager.WPF
                         ConnectionThread.IsBackground = true;
                         ConnectionThread.Start();
                     }
-                } else if ((object)connectionFactory != null && this.DeviceConnectionLive) {
+                } else if (connectionFactory != null && this.DeviceConnectionLive) {
                     BreakOutOfConnectionLoop = true;
                     this.isMapOpenedOffline = false;
                     this.mapPathDetail = "";
                     SetConnectionImage("disconnected");
 
                     if (deviceControllerPanel.IsVisible) {
-                        if ((object)connectionFactory != null) {
+                        if (connectionFactory != null) {
                             connectionFactory.Disconnect();
                         }
 
@@ -683,7 +681,7 @@ namespace DeviceManager.WPF
                     SetConnectionImage("disconnected");
                 } else {
                     BreakOutOfConnectionLoop = true;
-                    if ((object)connectionFactory != null) {
+                    if (connectionFactory != null) {
                         connectionFactory.Disconnect();
                         this.DeviceConnectionLive = false;
                     }
@@ -708,7 +706,7 @@ namespace DeviceManager.WPF
         /// </summary>
         public void ReconnectDevice() {
             try {
-                if ((object)connectionFactory != null && this.DeviceConnectionLive) {
+                if (connectionFactory != null && this.DeviceConnectionLive) {
                     if (PauseDeviceConnectionThread) {
                         PauseDeviceConnectionThread = false;
                     }
@@ -727,7 +725,7 @@ namespace DeviceManager.WPF
                     this.DeviceConnectionLive = false;
                     SetConnectionImage("disconnected");
                 } else {
-                    if ((object)connectionFactory != null) {
+                    if (connectionFactory != null) {
                         BreakOutOfConnectionLoop = true;
                         connectionFactory.Disconnect();
                         this.DeviceConnectionLive = false;

@@ -207,17 +207,17 @@ namespace DeviceManager.WPF
 
                             if (!tableIDSet)
                             {
-                                tableID = Convert.ToInt32(limitByte);
+                                tableID = limitByte;
                                 tableIDSet = true;
                             }
                             else if (!minValueSet)
                             {
-                                minValue = Convert.ToInt32(limitByte);
+                                minValue = limitByte;
                                 minValueSet = true;
                             }
                             else if (!maxValueSet)
                             {
-                                maxValue = Convert.ToInt32(limitByte);
+                                maxValue = limitByte;
                                 maxValueSet = true;
                             }
 
@@ -243,7 +243,7 @@ namespace DeviceManager.WPF
             }
             catch (Exception ex)
             {
-                MessageBox.Show(Application.Current.MainWindow, "Error occured reading the command (250) response. Please contact your service provider. Error: " + ex.Message.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Stop);
+                MessageBox.Show(Application.Current.MainWindow, "Error occured reading the command (250) response. Please contact your service provider. Error: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Stop);
                 return false;
             }
         }
@@ -623,22 +623,22 @@ namespace DeviceManager.WPF
                 if (data.Length == 15)
                 {
                     // The RPM byte is in hundreds, so 35 becomes 3500.
-                    ApplicationDataViewModel.RPM = Convert.ToInt32(data[0]) * 100;
-                    ApplicationDataViewModel.Speed = Convert.ToInt32(data[1]);
-                    ApplicationDataViewModel.Map = Convert.ToInt32(data[2]);
-                    ApplicationDataViewModel.ThrottleTPS = Convert.ToInt32(data[3]);
-                    ApplicationDataViewModel.Lambda = Convert.ToInt32(data[4]);
-                    ApplicationDataViewModel.WaterTemperature = Convert.ToInt32(data[5]);
-                    ApplicationDataViewModel.AirTemperature = Convert.ToInt32(data[6]);
-                    ApplicationDataViewModel.POT = Convert.ToInt32(data[7]);
+                    ApplicationDataViewModel.RPM = data[0] * 100;
+                    ApplicationDataViewModel.Speed = data[1];
+                    ApplicationDataViewModel.Map = data[2];
+                    ApplicationDataViewModel.ThrottleTPS = data[3];
+                    ApplicationDataViewModel.Lambda = data[4];
+                    ApplicationDataViewModel.WaterTemperature = data[5];
+                    ApplicationDataViewModel.AirTemperature = data[6];
+                    ApplicationDataViewModel.POT = data[7];
                     // Battery is sent in tenths of a volt, so 124 becomes 12.4.
-                    ApplicationDataViewModel.Battery = Convert.ToDouble(data[8]) / 10;
-                    ApplicationDataViewModel.Altitude = Convert.ToInt32(data[9]);
-                    ApplicationDataViewModel.FuelPressure = Convert.ToInt32(data[10]);
-                    ApplicationDataViewModel.DownSwitch = Convert.ToInt32(data[11]);
-                    ApplicationDataViewModel.UpSwitch = Convert.ToInt32(data[12]);
-                    ApplicationDataViewModel.PedalTPS = Convert.ToInt32(data[13]);
-                    ApplicationDataViewModel.ErrorCode = Convert.ToInt32(data[14]);
+                    ApplicationDataViewModel.Battery = data[8] / 10.0;
+                    ApplicationDataViewModel.Altitude = data[9];
+                    ApplicationDataViewModel.FuelPressure = data[10];
+                    ApplicationDataViewModel.DownSwitch = data[11];
+                    ApplicationDataViewModel.UpSwitch = data[12];
+                    ApplicationDataViewModel.PedalTPS = data[13];
+                    ApplicationDataViewModel.ErrorCode = data[14];
 
                     this.Dispatcher.Invoke(new Action(() =>
                     {

@@ -231,7 +231,7 @@ namespace DeviceManager.WPF
 			           				// settings. When useDeviceConfiguration is false, exactly one
 			           				// of this block and the equal-number block below loads the
 			           				// details.
-			           				if ((int)_swSetting.ProgramNo != (int)newProductInfo.FirmwareProgramNo)
+			           				if (_swSetting.ProgramNo != newProductInfo.FirmwareProgramNo)
 			           				{
 			           					Dispatcher.Invoke(
 			           						(Action)(() =>
@@ -296,7 +296,7 @@ namespace DeviceManager.WPF
 			           				// Load the appropriate configuration for this device
 			           				// ========================================================================================
 			           				
-			           				if ((int)_swSetting.ProgramNo == (int)newProductInfo.FirmwareProgramNo && useDeviceConfiguration == false)
+			           				if (_swSetting.ProgramNo == newProductInfo.FirmwareProgramNo && useDeviceConfiguration == false)
 			           				{
 			           					Dispatcher.Invoke(
 			           						(Action)(() =>
@@ -512,7 +512,7 @@ namespace DeviceManager.WPF
 			           				
 			           				// This is the same program number check as in V4, compared
 			           				// against ProgramNumber instead of FirmwareProgramNo.
-			           				if ((int)_swSetting.ProgramNo != (int)newProductInfo.ProgramNumber)
+			           				if (_swSetting.ProgramNo != newProductInfo.ProgramNumber)
 			           				{
 			           					Dispatcher.Invoke(
 			           						(Action)(() =>
@@ -537,7 +537,7 @@ namespace DeviceManager.WPF
 			           				// Load the appropriate configuration for this device
 			           				// ========================================================================================
 			           				
-			           				if ((int) _swSetting.ProgramNo == (int) newProductInfo.ProgramNumber && useDeviceConfiguration == false)
+			           				if (_swSetting.ProgramNo == newProductInfo.ProgramNumber && useDeviceConfiguration == false)
 			           				{
 			           					Dispatcher.Invoke(
 			           						(Action)(() =>

@@ -66,7 +66,7 @@ namespace DeviceManager.WPF {
                 Resources.MergedDictionaries.Add(GetLanguageDictionary(ApplicationDataViewModel.Language));
             }
             catch (Exception error) {
-                TuningFactory.LogError("An error occured setting the application language. Default language will be used. Error: " + error.Message.ToString() + ". Inner: " + error.InnerException + ". Total: " + error.ToString());
+                TuningFactory.LogError("An error occured setting the application language. Default language will be used. Error: " + error.Message + ". Inner: " + error.InnerException + ". Total: " + error.ToString());
                 ResourceDictionary languageDictionary = new ResourceDictionary();
                 languageDictionary.Source = new Uri(@"..\content\Languages\ApplicationLanguage.English.xaml", UriKind.Relative);
                 this.Resources.MergedDictionaries.Add(languageDictionary);
@@ -92,7 +92,7 @@ namespace DeviceManager.WPF {
                 return languageDictionary;
             }
             catch (Exception error) {
-                TuningFactory.LogError("An error occured setting the settings window language. Default language will be used. Error: " + error.Message.ToString() + ". Inner: " + error.InnerException + ". Total: " + error.ToString());
+                TuningFactory.LogError("An error occured setting the settings window language. Default language will be used. Error: " + error.Message + ". Inner: " + error.InnerException + ". Total: " + error.ToString());
                 return (new ResourceDictionary() { Source = new Uri(@"..\Content\Languages\ApplicationLanguage.English.xaml", UriKind.Relative) });
             }
         }
@@ -230,7 +230,7 @@ namespace DeviceManager.WPF {
 
                     }
 
-                }else if (DeviceConnectionLive && uploadFirmwareButton.Visibility == Visibility.Visible && LastOpenedFirmware != null && LastOpenedFirmware.ToString().Trim() != "" && deviceControllerPanel.Visibility == Visibility.Visible && keyPress == Key.F9) {
+                }else if (DeviceConnectionLive && uploadFirmwareButton.Visibility == Visibility.Visible && LastOpenedFirmware != null && LastOpenedFirmware.Trim() != "" && deviceControllerPanel.Visibility == Visibility.Visible && keyPress == Key.F9) {
                     //Here we manually start the upload of the last previously selected file
 
                     if (File.Exists(LastOpenedFirmware)) {
@@ -293,7 +293,7 @@ namespace DeviceManager.WPF {
 
 
 
-								if (downloadMatch != null && downloadMatch.Trim() != "" && Convert.ToInt32(compareMatch) > Convert.ToInt32(ChangeSetNo)) {
+								if (downloadMatch != null && downloadMatch.Trim() != "" && Convert.ToInt32(compareMatch) > ChangeSetNo) {
 									this.Dispatcher.Invoke(new Action(() => {
 										if (System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "There is a newer version available from the web (" + downloadMatch + "). Do you want to download it from the web?", "Download Confrimation", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question) == MessageBoxResult.Yes) {
 											string updateDownloadURL = rootDirURL + ApplicationBranding.TunerName + @"/" + downloadMatch;
@@ -312,7 +312,7 @@ namespace DeviceManager.WPF {
 															  select f).LastOrDefault();
 
 												string updateConFile = AppDomain.CurrentDomain.BaseDirectory + @"\" + AppDomain.CurrentDomain.FriendlyName + ".config";
-												string newConFile = AppDomain.CurrentDomain.BaseDirectory + @"\" + ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + compareMatch.ToString() + ".exe.config";
+												string newConFile = AppDomain.CurrentDomain.BaseDirectory + @"\" + ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + compareMatch + ".exe.config";
 
 												if (File.Exists(newConFile)) {
 													File.Delete(newConFile);
@@ -320,7 +320,7 @@ namespace DeviceManager.WPF {
 
 												File.Copy(updateConFile, newConFile);
 
-												System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "Thank you for downloading the latest version. Your configuration has been saved to the latest version." + Environment.NewLine + Environment.NewLine + " Please open the latest version at: " + AppDomain.CurrentDomain.BaseDirectory + @"\" + ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + compareMatch.ToString() + ".exe)." + Environment.NewLine + Environment.NewLine + "Take Note: If you are using shortcuts, they will have to be recreated from the latest executable!" + Environment.NewLine + Environment.NewLine + "This version will now close.", "Completed", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+												System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, "Thank you for downloading the latest version. Your configuration has been saved to the latest version." + Environment.NewLine + Environment.NewLine + " Please open the latest version at: " + AppDomain.CurrentDomain.BaseDirectory + @"\" + ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + compareMatch + ".exe)." + Environment.NewLine + Environment.NewLine + "Take Note: If you are using shortcuts, they will have to be recreated from the latest executable!" + Environment.NewLine + Environment.NewLine + "This version will now close.", "Completed", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
 
 												Environment.Exit(1);
 

@@ -48,7 +48,7 @@ namespace DeviceManager.WPF
         private string ReleaseDate = "2024-08-27 18:00:00";
 
         //Branding
-        private Branding ApplicationBranding = new Branding((short)1);
+        private Branding ApplicationBranding = new Branding(1);
 
         //Global Variables
         public List<Command> commands = new List<Command>();
@@ -126,7 +126,7 @@ namespace DeviceManager.WPF
             {
                 // Any failure before or during StartApplication ends up here. The window may then
                 // be shown with its controls only partly set up.
-                MessageBox.Show(Application.Current.MainWindow, "An error occured starting up the application. Please contact your service provider. Error: " + ex.Message.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(Application.Current.MainWindow, "An error occured starting up the application. Please contact your service provider. Error: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -291,7 +291,7 @@ namespace DeviceManager.WPF
             }
             catch (Exception ex)
             {
-                TuningFactory.LogError("An error occured starting up the application Method. Please contact your service provider. Error: " + ex.Message.ToString() + ". Inner: " + (ex.InnerException != null ? ex.InnerException.ToString() : "") + ". Total: " + ex.ToString());
+                TuningFactory.LogError("An error occured starting up the application Method. Please contact your service provider. Error: " + ex.Message + ". Inner: " + (ex.InnerException != null ? ex.InnerException.ToString() : "") + ". Total: " + ex.ToString());
             }
         }
 
@@ -408,7 +408,7 @@ namespace DeviceManager.WPF
 
                     if (firmwareVersion != null)
                     {
-                        this.firmwareVerionV3TextBox.Text = firmwareVersion.Description.ToString().ToUpper();
+                        this.firmwareVerionV3TextBox.Text = firmwareVersion.Description.ToUpper();
                     }
                     else
                     {
@@ -664,7 +664,7 @@ namespace DeviceManager.WPF
 
                     if (firmwareVersion != null)
                     {
-                        this.firmwareVersionV4TextBox.Text = product.SoftwareVersion.ToString() + "." + product.ProtocolVersion.ToString() + "." + firmwareVersion.Description.ToString().ToUpper();
+                        this.firmwareVersionV4TextBox.Text = product.SoftwareVersion.ToString() + "." + product.ProtocolVersion.ToString() + "." + firmwareVersion.Description.ToUpper();
                     }
                     else
                     {

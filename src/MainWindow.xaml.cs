@@ -420,7 +420,7 @@ namespace DeviceManager.WPF
                     }
                     else if (ProductInfoV4 != null) //version 4
                     {
-                        firmContol = new FirmwareSelection((short)ProductInfoV4.CalculatedHardwareReleaseID, DownloadFirmwareSelection, (short)ProductInfoV4.FirmwareTypeLocked, ProductInfoV4.FirmwareNumberLocked, CloseFirmwareSelection);
+                        firmContol = new FirmwareSelection((short)ProductInfoV4.CalculatedHardwareReleaseID, DownloadFirmwareSelection, ProductInfoV4.FirmwareTypeLocked, ProductInfoV4.FirmwareNumberLocked, CloseFirmwareSelection);
                     }
                     firmContol.Owner = this;
                     firmContol.Visibility = Visibility.Visible;
