@@ -390,7 +390,7 @@ namespace DeviceManager.WPF
             // application base directory as its working directory. The firmware file is therefore
             // expected to sit beside efm8load.exe. The port and the name are quoted so that values
             // with spaces stay one argument each.
-            var val = runProc("-p \"" + comPort + "\" \"" + fileName + "\"");
+            runProc("-p \"" + comPort + "\" \"" + fileName + "\"");
             // WaitForExit with a timeout can return before the asynchronous output callbacks have
             // all run. This pause lets late lines reach messageStr before the final "[ 0 ]" check.
             System.Threading.Thread.Sleep(250);

@@ -141,8 +141,7 @@ namespace DeviceManager.WPF
 										this.SetupTableData = DeviceMethods.ReadSetupTableFromByte(deviceNewSetupData);
 										// The V3 methods pass true as the second argument of
 										// ReadProductInfoData. The V4 methods pass false.
-										ProductV3 deviceProduct = TuningLibrary.BL.Methods.SharedDeviceMethods.ReadProductInfoDataFromByteArrayV3(TuningLibrary.BL.Methods.SharedDeviceMethods.ReadProductInfoData(this.connectionFactory, true));
-										this.ProductInfoV3 = deviceProduct;
+										this.ProductInfoV3 = TuningLibrary.BL.Methods.SharedDeviceMethods.ReadProductInfoDataFromByteArrayV3(TuningLibrary.BL.Methods.SharedDeviceMethods.ReadProductInfoData(this.connectionFactory, true));
 										this.Dispatcher.Invoke(new Action(delegate()
 										{
 											// Runs on the UI thread and uses ProductInfoV3 as it
@@ -171,8 +170,7 @@ namespace DeviceManager.WPF
 										this.Dispatcher.Invoke(new Action(delegate()
 										{
 											System.Windows.MessageBox.Show(Application.Current.MainWindow, "The device setup data was not read after the operation. Please reconnect your device!", "Warning", MessageBoxButton.OK, MessageBoxImage.Exclamation);
-											ProductV3 deviceProduct2 = TuningLibrary.BL.Methods.SharedDeviceMethods.ReadProductInfoDataFromByteArrayV3(TuningLibrary.BL.Methods.SharedDeviceMethods.ReadProductInfoData(this.connectionFactory, true));
-											this.ProductInfoV3 = deviceProduct2;
+											this.ProductInfoV3 = TuningLibrary.BL.Methods.SharedDeviceMethods.ReadProductInfoDataFromByteArrayV3(TuningLibrary.BL.Methods.SharedDeviceMethods.ReadProductInfoData(this.connectionFactory, true));
 											this.ProcessProductDetailsV3(this.ProductInfoV3, "");
 											this.LoadConnectedDeviceDetails(deviceNewSetupData);
 											this.SetScreenAccess();
@@ -365,8 +363,7 @@ namespace DeviceManager.WPF
 									if (deviceNewSetupData != null && deviceNewSetupData.Length != 0)
 									{
 										this.SetupTableData = DeviceMethods.ReadSetupTableFromByte(deviceNewSetupData);
-										ProductV4 deviceProduct = TuningLibrary.BL.Methods.SharedDeviceMethods.ReadProductInfoDataFromByteArrayV4(TuningLibrary.BL.Methods.SharedDeviceMethods.ReadProductInfoData(this.connectionFactory, false));
-										this.ProductInfoV4 = deviceProduct;
+										this.ProductInfoV4 = TuningLibrary.BL.Methods.SharedDeviceMethods.ReadProductInfoDataFromByteArrayV4(TuningLibrary.BL.Methods.SharedDeviceMethods.ReadProductInfoData(this.connectionFactory, false));
 										this.Dispatcher.Invoke(new Action(delegate()
 										{
 											this.ProcessProductDetailsV4(this.ProductInfoV4, "");
@@ -389,8 +386,7 @@ namespace DeviceManager.WPF
 										this.Dispatcher.Invoke(new Action(delegate()
 										{
 											System.Windows.MessageBox.Show(Application.Current.MainWindow, "The device setup data was not read after the operation. Please reconnect your device!", "Warning", MessageBoxButton.OK, MessageBoxImage.Exclamation);
-											ProductV4 deviceProduct2 = TuningLibrary.BL.Methods.SharedDeviceMethods.ReadProductInfoDataFromByteArrayV4(TuningLibrary.BL.Methods.SharedDeviceMethods.ReadProductInfoData(this.connectionFactory, false));
-											this.ProductInfoV4 = deviceProduct2;
+											this.ProductInfoV4 = TuningLibrary.BL.Methods.SharedDeviceMethods.ReadProductInfoDataFromByteArrayV4(TuningLibrary.BL.Methods.SharedDeviceMethods.ReadProductInfoData(this.connectionFactory, false));
 											this.ProcessProductDetailsV4(this.ProductInfoV4, "");
 											this.LoadConnectedDeviceDetails(deviceNewSetupData);
 											this.SetScreenAccess();

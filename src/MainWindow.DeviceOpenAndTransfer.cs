@@ -70,14 +70,10 @@ namespace DeviceManager.WPF
                     // Nothing below runs for it.
                     if (deviceSetupData == null) {
                         this.Dispatcher.Invoke(new Action(() => {
-                            this.Dispatcher.Invoke(new Action(() => {
-                                ReconnectDeviceAfterMapLoad();
-                            }));
+                            ReconnectDeviceAfterMapLoad();
                         }));
 
-                        if (deviceSetupData == null) {
-                            return;
-                        }
+                        return;
                     }
 
                     if (deviceSetupData != null && deviceSetupData.Length > 0) {

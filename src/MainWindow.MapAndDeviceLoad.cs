@@ -104,8 +104,6 @@ namespace DeviceManager.WPF
                         return;
                     }
 
-                    double offlineSoftwareProtocolVersion = Convert.ToDouble(product.SoftwareVersion.ToString() + "." + product.ProtocolVersion.ToString());
-
                     ResetRealtimeValues();
 
                     this.mapPathDetail = path;

@@ -269,7 +269,6 @@ namespace DeviceManager.WPF {
 				string compareMatch;
 
 				string rootDirURL = "http://downloads.example/brand/";
-				string currentDirExists = AppDomain.CurrentDomain.BaseDirectory.ToString(); ;
 
 				List<string> dirList = SharedDeviceMethods.ListDirectoryFolders(rootDirURL);
 
@@ -304,13 +303,6 @@ namespace DeviceManager.WPF {
 											if (downloadDialog.ShowDialog() == true) {
 
 												//First create the config file for the new app to prevent users from reconfiguring the app
-												currentDirExists = System.AppDomain.CurrentDomain.BaseDirectory.ToString();
-
-												var directory = new DirectoryInfo(currentDirExists);
-												var myFile = (from f in directory.GetFiles("*.exe")
-															  where f.FullName.Contains(ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion)
-															  select f).LastOrDefault();
-
 												string updateConFile = AppDomain.CurrentDomain.BaseDirectory + @"\" + AppDomain.CurrentDomain.FriendlyName + ".config";
 												string newConFile = AppDomain.CurrentDomain.BaseDirectory + @"\" + ApplicationBranding.TunerName + " Device Manager V" + ReleaseVersion + "." + compareMatch + ".exe.config";
 

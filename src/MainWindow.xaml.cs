@@ -216,11 +216,7 @@ namespace DeviceManager.WPF
 
         private void printDocument_PrintPage(object sender, System.Drawing.Printing.PrintPageEventArgs e)
         {
-            var g = e.Graphics;
-            using (System.Drawing.Font font = new System.Drawing.Font("Arial", 12))
-            {
-                g.DrawImage(barcodeImg, 0, 10);
-            }
+            e.Graphics.DrawImage(barcodeImg, 0, 10);
         }
         private void menuSerialise_Click(object sender, RoutedEventArgs e)
         {

@@ -55,10 +55,7 @@ namespace DeviceManager.WPF.Controls.Login
 
                 if(httpResponse.StatusCode == HttpStatusCode.OK)
                 {
-                    var resHeaders = httpResponse.Headers;
-                    var encoding = Encoding.UTF8;
-                    
-                    using (var resStream = new StreamReader(httpResponse.GetResponseStream(), encoding))
+                    using (var resStream = new StreamReader(httpResponse.GetResponseStream(), Encoding.UTF8))
                     {
                         var loginUserDetails = JsonConvert.DeserializeObject<User>(resStream.ReadToEnd());
 
