@@ -739,12 +739,12 @@ namespace DeviceManager.WPF
                             {
                                 // Fifteen real-time bytes, one per readout, are read by default and
                                 // 19 for hardware release ID 40, whichever generation is connected.
-                                int rtTable = 15;
+                                int realTimeByteCount = 15;
                                 if ((ProductInfoV3 != null && ProductInfoV3.CalculatedHardwareReleaseID == 40) || (ProductInfoV4 != null && ProductInfoV4.CalculatedHardwareReleaseID == 40))
-                                    rtTable = 19;
+                                    realTimeByteCount = 19;
 
                                 //Device found so read realtime table
-                                byte[] realTimeData = connectionFactory.ReadRealTimeTable(rtTable);
+                                byte[] realTimeData = connectionFactory.ReadRealTimeTable(realTimeByteCount);
 
                                 //Did the read fail
                                 if (realTimeData == null || realTimeData.Length == 0)

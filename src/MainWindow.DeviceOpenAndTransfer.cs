@@ -386,9 +386,9 @@ namespace DeviceManager.WPF
                     this.ProcessProductDetailsV3(this.ProductInfoV3, "");
                 }
 
-                byte[] setSetupDataDocument = connectionFactory.ReadSetupDataTable();
+                byte[] deviceSetupData = connectionFactory.ReadSetupDataTable();
 
-                if (setSetupDataDocument != null && setSetupDataDocument.Length > 0) {
+                if (deviceSetupData != null && deviceSetupData.Length > 0) {
                     var hardwareReleaseTypeList = TuningFactory.ListHardwareReleaseTypes(this.ApplicationBranding.CustomerCode);
 
                     // Fresh data from the device replaces any offline map, so offline mode ends
@@ -399,7 +399,7 @@ namespace DeviceManager.WPF
 
                     if (deviceControllerPanel.IsVisible) {
                         this.Dispatcher.Invoke(new Action(() => {
-                            LoadConnectedDeviceDetails(setSetupDataDocument);
+                            LoadConnectedDeviceDetails(deviceSetupData);
                         }));
                     }
 
@@ -482,11 +482,11 @@ namespace DeviceManager.WPF
                 // Bytes 236, 237 and 238 are joined as decimal text, so the device counts as
                 // unlocked only when all three are 0. For example 0, 0, 1 gives "001" and 0, 12, 0
                 // gives "0120", and both count as locked.
-                var byte128 = setupData[236].ToString();
-                var byte129 = setupData[237].ToString();
-                var byte130 = setupData[238].ToString();
+                var password1 = setupData[236].ToString();
+                var password2 = setupData[237].ToString();
+                var password3 = setupData[238].ToString();
 
-                string lockValues = byte128 + byte129 + byte130;
+                string lockValues = password1 + password2 + password3;
 
                 if (lockValues != "000") {
                     if (MessageBox.Show(Application.Current.MainWindow, "The device is still locked. If you continue all maps will be overwritten with the uploading map. Are you sure you want to continue?",

@@ -711,13 +711,13 @@ namespace DeviceManager.WPF
                     loadingPleaseWaitPanel.Visibility = System.Windows.Visibility.Visible;
                 }));
 
-                BackgroundWorker resetTestWorker = new BackgroundWorker() { WorkerReportsProgress = true };
-                resetTestWorker.DoWork += new DoWorkEventHandler((obj, e) =>
+                BackgroundWorker loadWorker = new BackgroundWorker() { WorkerReportsProgress = true };
+                loadWorker.DoWork += new DoWorkEventHandler((obj, e) =>
                 {
                     ProcessLoadConnectedDeviceDetails(setupTableData);
                 });
-                resetTestWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(WorkerCompleted);
-                resetTestWorker.RunWorkerAsync();
+                loadWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(WorkerCompleted);
+                loadWorker.RunWorkerAsync();
             }
             catch (Exception ex)
             {

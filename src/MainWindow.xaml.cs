@@ -58,7 +58,7 @@ namespace DeviceManager.WPF
         TuningLibrary.BL.SharedControls.Connection.Connection ConnectionForm;
         private string LastOpenedFirmware;
         private Thread InternetThread;
-        FirmwareSelection firmContol;
+        FirmwareSelection firmwareSelectionWindow;
         #region Current map and device (PingServerForProductDetails)
         private bool useDeviceConfiguration = false;
         private Device _device;
@@ -188,12 +188,12 @@ namespace DeviceManager.WPF
                     string bcText = deviceCode + serialNo.Replace(" ", "");
 
                     //Encode the barcode text
-                    Methods.Encoder genBmp = new Methods.Encoder();
+                    Methods.Encoder encoder = new Methods.Encoder();
 
                     //Create the barcode image
-                    Methods.BarcodeImage bitmap = new Methods.BarcodeImage();
+                    Methods.BarcodeImage barcodeImage = new Methods.BarcodeImage();
                     barcodeImg?.Dispose();
-                    barcodeImg = bitmap.CreateImage(genBmp.Encode(bcText), 1, true, bcText);
+                    barcodeImg = barcodeImage.CreateImage(encoder.Encode(bcText), 1, true, bcText);
 
                     //Do printing
                     printDocument?.Dispose();
@@ -408,18 +408,18 @@ namespace DeviceManager.WPF
                 }
 
                 uploadFirmwareButton.IsEnabled = false;
-                if (firmContol == null)
+                if (firmwareSelectionWindow == null)
                 {
                     if (ProductInfoV3 != null) //version 3
                     {
-                        firmContol = new FirmwareSelection((short)ProductInfoV3.CalculatedHardwareReleaseID, DownloadFirmwareSelection, 0x00, ProductInfoV3.ProgramLockNumber, CloseFirmwareSelection);
+                        firmwareSelectionWindow = new FirmwareSelection((short)ProductInfoV3.CalculatedHardwareReleaseID, DownloadFirmwareSelection, 0x00, ProductInfoV3.ProgramLockNumber, CloseFirmwareSelection);
                     }
                     else if (ProductInfoV4 != null) //version 4
                     {
-                        firmContol = new FirmwareSelection((short)ProductInfoV4.CalculatedHardwareReleaseID, DownloadFirmwareSelection, ProductInfoV4.FirmwareTypeLocked, ProductInfoV4.FirmwareNumberLocked, CloseFirmwareSelection);
+                        firmwareSelectionWindow = new FirmwareSelection((short)ProductInfoV4.CalculatedHardwareReleaseID, DownloadFirmwareSelection, ProductInfoV4.FirmwareTypeLocked, ProductInfoV4.FirmwareNumberLocked, CloseFirmwareSelection);
                     }
-                    firmContol.Owner = this;
-                    firmContol.Visibility = Visibility.Visible;
+                    firmwareSelectionWindow.Owner = this;
+                    firmwareSelectionWindow.Visibility = Visibility.Visible;
                 }
                 uploadFirmwareButton.IsEnabled = true;
             }
@@ -435,7 +435,7 @@ namespace DeviceManager.WPF
         {
             try
             {
-                firmContol = null;
+                firmwareSelectionWindow = null;
             }
             catch (Exception ex)
             {
@@ -451,7 +451,7 @@ namespace DeviceManager.WPF
                     statusLabel.Content = "Downloading firmware...";
                     loadingPleaseWaitPanel.Visibility = Visibility.Visible;
                 }));
-                firmContol = null;
+                firmwareSelectionWindow = null;
                 ProcessFirmwareSelection(filePath);
             }
             catch (Exception ex)
