@@ -482,9 +482,9 @@ namespace DeviceManager.WPF
                 // Bytes 236, 237 and 238 are joined as decimal text, so the device counts as
                 // unlocked only when all three are 0. For example 0, 0, 1 gives "001" and 0, 12, 0
                 // gives "0120", and both count as locked.
-                var password1 = setupData[236].ToString();
-                var password2 = setupData[237].ToString();
-                var password3 = setupData[238].ToString();
+                var password1 = setupData[DeviceMethods.PasswordOffset].ToString();
+                var password2 = setupData[DeviceMethods.PasswordOffset + 1].ToString();
+                var password3 = setupData[DeviceMethods.PasswordOffset + 2].ToString();
 
                 string lockValues = password1 + password2 + password3;
 

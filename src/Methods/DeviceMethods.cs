@@ -9,7 +9,7 @@ namespace DeviceManager.WPF.Methods
     /// </summary>
     public static class DeviceMethods
     {
-        private const int PasswordOffset = 236;
+        public const int PasswordOffset = 236;
 
         public static SetupTable ReadSetupTableFromByte(byte[] data)
         {
