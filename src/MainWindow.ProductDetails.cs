@@ -55,7 +55,7 @@ namespace DeviceManager.WPF
 			           			// BreakOutOfConnectionLoop set inside the delegate is already
 			           			// visible to the check that follows it.
 			           			Dispatcher.Invoke(
-			           				(Action)(() =>
+			           				new Action(() =>
 			           				         {
 			           				         	// In device-info-only mode, the existing product
 			           				         	// details are shown with a reduced menu, a
@@ -136,7 +136,7 @@ namespace DeviceManager.WPF
 			           				HardwareReleaseTypeManager.GetHardwareReleaseTypeList(ApiMethods.DevelopmentUrl,
 			           				                                                      true);
 			           			Dispatcher.Invoke(
-			           				(Action)(() =>
+			           				new Action(() =>
 			           				         {
 			           				         	// An unknown release stops the connection and shows
 			           				         	// the disconnected image. Each later Find on this
@@ -163,7 +163,7 @@ namespace DeviceManager.WPF
 			           				return;
 			           			
 			           			Dispatcher.Invoke(
-			           				(Action)(() =>
+			           				new Action(() =>
 			           				         {
 			           				         	SetConnectionImage("connected");
 			           				         	
@@ -188,7 +188,7 @@ namespace DeviceManager.WPF
 			           					if (deviceSetupData == null)
 			           					{
 			           						Dispatcher.Invoke(
-			           							(Action)(() =>
+			           							new Action(() =>
 			           							         {
 			           							         	// Retries are only offered while the controller
 			           							         	// panel is visible. Otherwise the loop is stopped
@@ -234,7 +234,7 @@ namespace DeviceManager.WPF
 			           				if (_swSetting.ProgramNo != newProductInfo.FirmwareProgramNo)
 			           				{
 			           					Dispatcher.Invoke(
-			           						(Action)(() =>
+			           						new Action(() =>
 			           						         {
 			           						         	if (ConnectionForm != null)
 			           						         	{
@@ -273,7 +273,7 @@ namespace DeviceManager.WPF
 			           						else
 			           						{
 			           							Dispatcher.Invoke(
-			           								(Action)(() => MessageBox.Show(Application.Current.MainWindow,
+			           								new Action(() => MessageBox.Show(Application.Current.MainWindow,
 			           								                               "Unable to switch to the selected map. Product/Brand mismatch.", "Warning")));
 			           						}
 			           					}
@@ -299,7 +299,7 @@ namespace DeviceManager.WPF
 			           				if (_swSetting.ProgramNo == newProductInfo.FirmwareProgramNo && useDeviceConfiguration == false)
 			           				{
 			           					Dispatcher.Invoke(
-			           						(Action)(() =>
+			           						new Action(() =>
 			           						         {
 			           						         	ProductInfoV4 = newProductInfo;
 			           						         	LoadConnectedDeviceDetails(deviceSetupData);
@@ -311,7 +311,7 @@ namespace DeviceManager.WPF
 			           					// regardless of program number. A mismatch therefore loads
 			           					// them both in the block above and here.
 			           					Dispatcher.Invoke(
-			           						(Action)(() =>
+			           						new Action(() =>
 			           						         {
 			           						         	ProductInfoV4 = newProductInfo;
 			           						         	LoadConnectedDeviceDetails(deviceSetupData);
@@ -331,7 +331,7 @@ namespace DeviceManager.WPF
 			           				Array.Copy(deviceSetupData, 7, data, 0, deviceSetupData.Length - 7);
 			           				
 			           				Dispatcher.Invoke(
-			           					(Action)(() =>
+			           					new Action(() =>
 			           					         {
 			           					         	// The label first shows the offline-map suffix. It
 			           					         	// is replaced with the plain text only when the
@@ -380,7 +380,7 @@ namespace DeviceManager.WPF
 			           		if (newProductInfo != null)
 			           		{
 			           			Dispatcher.Invoke(
-			           				(Action)(() =>
+			           				new Action(() =>
 			           				         {
 			           				         	// This mirrors the V4 device-info-only path, but
 			           				         	// here the UI changes and the warning only happen
@@ -443,7 +443,7 @@ namespace DeviceManager.WPF
 			           				HardwareReleaseTypeManager.GetHardwareReleaseTypeList(ApiMethods.DevelopmentUrl,
 			           				                                                      true);
 			           			Dispatcher.Invoke(
-			           				(Action)(() =>
+			           				new Action(() =>
 			           				         {
 			           				         	if (!hardwareReleaseTypeList.Exists(h => h.ID == newProductInfo.CalculatedHardwareReleaseID))
 			           				         	{
@@ -464,7 +464,7 @@ namespace DeviceManager.WPF
 			           				return;
 			           			
 			           			Dispatcher.Invoke(
-			           				(Action)(() =>
+			           				new Action(() =>
 			           				         {
 			           				         	SetConnectionImage("connected");
 			           				         	
@@ -486,7 +486,7 @@ namespace DeviceManager.WPF
 			           					if (deviceSetupData == null)
 			           					{
 			           						Dispatcher.Invoke(
-			           							(Action)(() =>
+			           							new Action(() =>
 			           							         {
 			           							         	// The retry question is asked again after each
 			           							         	// failed re-read, until a read succeeds or the
@@ -515,7 +515,7 @@ namespace DeviceManager.WPF
 			           				if (_swSetting.ProgramNo != newProductInfo.ProgramNumber)
 			           				{
 			           					Dispatcher.Invoke(
-			           						(Action)(() =>
+			           						new Action(() =>
 			           						         {
 			           						         	if (ConnectionForm != null)
 			           						         	{
@@ -540,7 +540,7 @@ namespace DeviceManager.WPF
 			           				if (_swSetting.ProgramNo == newProductInfo.ProgramNumber && useDeviceConfiguration == false)
 			           				{
 			           					Dispatcher.Invoke(
-			           						(Action)(() =>
+			           						new Action(() =>
 			           						         {
 			           						         	ProductInfoV3 = newProductInfo;
 			           						         	LoadConnectedDeviceDetails(deviceSetupData);
@@ -549,7 +549,7 @@ namespace DeviceManager.WPF
 			           				else if (useDeviceConfiguration == true)
 			           				{
 			           					Dispatcher.Invoke(
-			           						(Action)(() =>
+			           						new Action(() =>
 			           						         {
 			           						         	ProductInfoV3 = newProductInfo;
 			           						         	LoadConnectedDeviceDetails(deviceSetupData);
@@ -565,7 +565,7 @@ namespace DeviceManager.WPF
 			           				Array.Copy(deviceSetupData, 7, data, 0, deviceSetupData.Length - 7);
 			           				
 			           				Dispatcher.Invoke(
-			           					(Action)(() =>
+			           					new Action(() =>
 			           					         {
 			           					         	if (connectionFactory.IsSerial)
 			           					         		connectionStatusLabel.Content = "Device connected: " + hardwareReleaseTypeList.Find(h => h.ID == newProductInfo.CalculatedHardwareReleaseID).Description + " on " + connectionFactory.SerialPort.PortName + " (Offline Map Opened)";
