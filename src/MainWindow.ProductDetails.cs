@@ -493,8 +493,7 @@ namespace DeviceManager.WPF
 			           							         	// answer is No.
 			           							         	while (deviceSetupData == null)
 			           							         	{
-			           							         		MessageBoxResult messageResult = MessageBox.Show(Application.Current.MainWindow, "The setup table data string was not read correctly. Do you want to retry?", "Setup Table Error", MessageBoxButton.YesNo, MessageBoxImage.Question);
-			           							         		if (messageResult == MessageBoxResult.No)
+			           							         		if (MessageBox.Show(Application.Current.MainWindow, "The setup table data string was not read correctly. Do you want to retry?", "Setup Table Error", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No)
 			           							         		{
 			           							         			BreakOutOfConnectionLoop = true;
 			           							         			return;
